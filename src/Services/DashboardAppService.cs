@@ -42,17 +42,17 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
         // The week window is six days back plus today, which gives seven days ending today.
         var weekStart = todayStart.AddDays(-6);
 
-        var todayLabelCount = await _dbContext.Db.Queryable<FlLabelTaskDbEntity>()
+        var todayLabelCount = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
             .Where(x => x.PrintedAt.HasValue && x.PrintedAt >= todayStart && x.PrintedAt < tomorrowStart)
             .CountAsync();
 
-        var yesterdayLabelCount = await _dbContext.Db.Queryable<FlLabelTaskDbEntity>()
+        var yesterdayLabelCount = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
             .Where(x => x.PrintedAt.HasValue && x.PrintedAt >= yesterdayStart && x.PrintedAt < todayStart)
             .CountAsync();
 
         // Print times are grouped by date in memory. Days with no prints are filled with zero
         // below, so the trend always has exactly seven points.
-        var weeklyGrouped = await _dbContext.Db.Queryable<FlLabelTaskDbEntity>()
+        var weeklyGrouped = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
             .Where(x => x.PrintedAt.HasValue && x.PrintedAt >= weekStart && x.PrintedAt < tomorrowStart)
             .Select(x => x.PrintedAt!.Value)
             .ToListAsync();
@@ -73,17 +73,18 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
             })
             .ToList();
 
-        var labelCategories = await _dbContext.Db.Queryable<FlLabelCategoryDbEntity>()
+        var labelCategories = await _dbContext.SqlSugarClient.Queryable<FlLabelCategoryDbEntity>()
             .Where(x => !x.IsDeleted)
-            .OrderByDescending(x => x.Sort)
+            .OrderByDescending(x => x.OrderNum)
             .ToListAsync();
         var categoryIds = labelCategories.Select(x => x.Id).ToList();
 
         // Tasks whose category is deleted or absent are excluded here. The distribution total
         // therefore covers only active categories.
-        var labelCountByCategory = await _dbContext.Db.Queryable<FlLabelTaskDbEntity>()
-            .Where(x => x.LabelCategoryId != null && categoryIds.Contains(x.LabelCategoryId!))
-            .Select(x => x.LabelCategoryId!)
+        var labelCountByCategory = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
+            .LeftJoin<FlLabelDbEntity>((x, l) => x.LabelId == l.Id)
+            .Where((x, l) => l.LabelCategoryId != null && categoryIds.Contains(l.LabelCategoryId!))
+            .Select((x, l) => l.LabelCategoryId!)
             .ToListAsync();
 
         var countDict = labelCountByCategory
@@ -115,22 +116,25 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
             .ToList();
 
         // Takes the ten most recently printed tasks. Unprinted tasks never appear.
-        var recentRows = await _dbContext.Db.Queryable<FlLabelTaskDbEntity>()
-            .Where(x => x.PrintedAt.HasValue)
-            .OrderByDescending(x => x.PrintedAt)
-            .Select(x => new
+        var recentRows = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
+            .LeftJoin<FlLabelDbEntity>((x, l) => x.LabelId == l.Id)
+            .LeftJoin<FlProductDbEntity>((x, l, p) => x.ProductId == p.Id)
+            .LeftJoin<FlLabelTemplateDbEntity>((x, l, p, tpl) => x.TemplateId == tpl.Id)
+            .Where((x, l, p, tpl) => x.PrintedAt.HasValue)
+            .Select((x, l, p, tpl) => new
             {
                 x.Id,
-                x.LabelCode,
-                x.LabelName,
-                x.ProductName,
-                x.Width,
-                x.Height,
-                x.Unit,
+                l.LabelCode,
+                l.LabelName,
+                p.ProductName,
+                tpl.Width,
+                tpl.Height,
+                tpl.Unit,
                 x.CreatedBy,
                 x.PrintedAt,
                 x.PrintInputJson
             })
+            .OrderByDescending(x => x.PrintedAt)
             .Take(10)
             .ToListAsync();
 
@@ -149,17 +153,17 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
         var recentUserMap = new Dictionary<string, string>();
         if (recentUserIds.Count > 0)
         {
-            var recentUsers = await _dbContext.Db.Queryable<UserAggregateRoot>()
+            var recentUsers = await _dbContext.SqlSugarClient.Queryable<UserAggregateRoot>()
                 .Where(x => recentUserIds.Contains(x.Id))
-                .Select(x => new { x.Id, x.NickName, x.UserName })
+                .Select(x => new { x.Id, x.Nick, x.UserName })
                 .ToListAsync();
 
             foreach (var user in recentUsers)
             {
                 // Keys use Guid.ToString(), which is lowercase with hyphens. CreatedBy text in any
                 // other Guid format will not match, and its name resolves to "无".
-                recentUserMap[user.Id.ToString()] = !string.IsNullOrWhiteSpace(user.NickName)
-                    ? user.NickName.Trim()
+                recentUserMap[user.Id.ToString()] = !string.IsNullOrWhiteSpace(user.Nick)
+                    ? user.Nick.Trim()
                     : (!string.IsNullOrWhiteSpace(user.UserName) ? user.UserName.Trim() : user.Id.ToString());
             }
         }

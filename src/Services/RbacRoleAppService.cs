@@ -71,7 +71,7 @@ public class RbacRoleAppService : ApplicationService, IRbacRoleAppService
                 OrderNum = x.OrderNum
             }).ToList())
         {
-            PageNum = input.PageNum,
+            PageIndex = input.PageNum,
             PageSize = input.PageSize
         };
     }

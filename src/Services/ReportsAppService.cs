@@ -405,7 +405,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
         var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
         var keyword = input.Keyword?.Trim();
         var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
-            .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.LabelTemplateId == tpl.Id)
+            .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
             .Where((t, l, p, lc, pc, loc, tpl) => t.PrintedAt >= rangeStart && t.PrintedAt < rangeEndExcl)
             .OrderBy((t, l, p, lc, pc, loc, tpl) => t.PrintedAt, OrderByType.Desc)
             .Select((t, l, p, lc, pc, loc, tpl) => new
@@ -415,16 +415,16 @@ public class ReportsAppService : ApplicationService, IReportsAppService
                 p.ProductName,
                 LabelCategoryName = lc.CategoryName,
                 ProductCategoryName = pc.CategoryName,
-                Width = t.Width ?? tpl.LabelWidth,
-                Height = t.Height ?? tpl.LabelHeight,
+                Width = tpl.Width,
+                Height = tpl.Height,
                 tpl.Unit,
-                TemplateName = tpl.Name,
+                TemplateName = tpl.TemplateName,
                 t.PrintInputJson,
                 t.PrintedAt,
                 t.CreatedBy,
                 t.LocationId,
-                loc.LocName,
-                loc.LocCode
+                LocName = loc.LocationName,
+                LocCode = loc.LocationCode
             });
 
         RefAsync<int> totalCount = 0;
@@ -500,7 +500,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
             var keyword = input.Keyword?.Trim();
             var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
-                .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.LabelTemplateId == tpl.Id)
+                .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
                 .Where((t, l, p, lc, pc, loc, tpl) => t.PrintedAt >= rangeStart && t.PrintedAt < rangeEndExcl)
                 .OrderBy((t, l, p, lc, pc, loc, tpl) => t.PrintedAt, OrderByType.Desc);
 
@@ -524,15 +524,15 @@ public class ReportsAppService : ApplicationService, IReportsAppService
                 p.ProductName,
                 LabelCategoryName = lc.CategoryName,
                 ProductCategoryName = pc.CategoryName,
-                Width = t.Width ?? tpl.LabelWidth,
-                Height = t.Height ?? tpl.LabelHeight,
+                Width = tpl.Width,
+                Height = tpl.Height,
                 tpl.Unit,
-                TemplateName = tpl.Name,
+                TemplateName = tpl.TemplateName,
                 t.PrintInputJson,
                 t.PrintedAt,
                 t.CreatedBy,
-                loc.LocName,
-                loc.LocCode
+                LocName = loc.LocationName,
+                LocCode = loc.LocationCode
             }).ToListAsync();
 
             var userIds = rows.Select(r => r.CreatedBy)
@@ -647,7 +647,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
                 var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
                 var keyword = input.Keyword?.Trim();
                 var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
-                    .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.LabelTemplateId == tpl.Id)
+                    .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
                     .Where((t, l, p, lc, pc, loc, tpl) => t.PrintedAt >= rangeStart && t.PrintedAt < rangeEndExcl)
                     .OrderBy((t, l, p, lc, pc, loc, tpl) => t.PrintedAt, OrderByType.Desc);
 
@@ -658,16 +658,16 @@ public class ReportsAppService : ApplicationService, IReportsAppService
                     ProductName = p.ProductName,
                     LabelCategoryName = lc.CategoryName,
                     ProductCategoryName = pc.CategoryName,
-                    Width = t.Width ?? tpl.LabelWidth,
-                    Height = t.Height ?? tpl.LabelHeight,
+                    Width = tpl.Width,
+                    Height = tpl.Height,
                     Unit = tpl.Unit,
-                    TemplateName = tpl.Name,
+                    TemplateName = tpl.TemplateName,
                     PrintInputJson = t.PrintInputJson,
                     PrintedAt = t.PrintedAt,
                     CreatedBy = t.CreatedBy,
                     LocationId = t.LocationId,
-                    LocName = loc.LocName,
-                    LocCode = loc.LocCode
+                    LocName = loc.LocationName,
+                    LocCode = loc.LocationCode
                 }).ToListAsync();
             }
 

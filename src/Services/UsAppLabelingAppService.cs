@@ -7,6 +7,7 @@ using FoodLabeling.Application.Contracts.Dtos.UsAppLabeling;
 using FoodLabeling.Application.Contracts.IServices;
 using FoodLabeling.Application.Helpers;
 using FoodLabeling.Application.Services.DbModels;
+using FoodLabeling.Domain.Entities;
 using Mapster;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -551,12 +552,13 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
             .InnerJoin<FlLabelDbEntity>((t, l) => t.LabelId == l.Id)
             .InnerJoin<FlLabelTypeDbEntity>((t, l, lt) => l.LabelTypeId == lt.Id)
             .LeftJoin<FlProductDbEntity>((t, l, lt, p) => t.ProductId == p.Id)
-            .Where((t, l, lt, p) => t.LocationId == locationId)
-            .WhereIF(!ReportsRoleHelper.IsAdminRole(CurrentUser), (t, l, lt, p) => t.CreatedBy == currentUserIdStr)
-            .WhereIF(input.BeginTime != null, (t, l, lt, p) => t.CreationTime >= Convert.ToDateTime(input.BeginTime!))
-            .WhereIF(input.EndTime != null, (t, l, lt, p) => t.CreationTime <= Convert.ToDateTime(input.EndTime!))
-            .WhereIF(!string.IsNullOrWhiteSpace(input.LabelCode), (t, l, lt, p) => l.LabelCode == input.LabelCode!.Trim())
-            .Select((t, l, lt, p) => new
+            .InnerJoin<FlLabelTemplateDbEntity>((t, l, lt, p, tpl) => l.TemplateId == tpl.Id)
+            .Where((t, l, lt, p, tpl) => t.LocationId == locationId)
+            .WhereIF(!ReportsRoleHelper.IsAdminRole(CurrentUser), (t, l, lt, p, tpl) => t.CreatedBy == currentUserIdStr)
+            .WhereIF(input.BeginTime != null, (t, l, lt, p, tpl) => t.CreationTime >= Convert.ToDateTime(input.BeginTime!))
+            .WhereIF(input.EndTime != null, (t, l, lt, p, tpl) => t.CreationTime <= Convert.ToDateTime(input.EndTime!))
+            .WhereIF(!string.IsNullOrWhiteSpace(input.LabelCode), (t, l, lt, p, tpl) => l.LabelCode == input.LabelCode!.Trim())
+            .Select((t, l, lt, p, tpl) => new
             {
                 t.Id,
                 t.BatchId,
@@ -566,9 +568,9 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                 t.ProductId,
                 ProductName = p.ProductName,
                 TypeName = lt.TypeName,
-                TemplateWidth = l.TemplateWidth,
-                TemplateHeight = l.TemplateHeight,
-                TemplateUnit = l.TemplateUnit,
+                TemplateWidth = tpl.Width,
+                TemplateHeight = tpl.Height,
+                TemplateUnit = tpl.Unit,
                 t.PrintInputJson,
                 t.PrintedAt,
                 t.CreationTime
@@ -578,9 +580,9 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
 
         var currentUser = CurrentUser;
         var operatorName = currentUser?.UserName ?? string.Empty;
-        var location = await _dbContext.SqlSugarClient.Queryable<FlLocationDbEntity>()
+        var location = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
             .FirstAsync(x => x.Id == locationGuid);
-        var locationName = location?.Name ?? string.Empty;
+        var locationName = location?.LocationName ?? string.Empty;
 
         var items = list.Select(x =>
         {
@@ -606,7 +608,7 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
         return new PagedResultWithPageDto<PrintLogItemDto>
         {
             Items = items,
-            CurrentPage = input.PageIndex,
+            PageIndex = input.PageIndex,
             PageSize = input.PageSize,
             TotalCount = totalCount
         };

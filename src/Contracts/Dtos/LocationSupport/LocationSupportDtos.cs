@@ -1,0 +1,20 @@
+namespace FoodLabeling.Application.Contracts.Dtos.LocationSupport;
+
+public class LocationSupportCreateInputVo
+{
+    public string? SupportPhone { get; set; }
+    public string? SupportEmail { get; set; }
+}
+
+public class LocationSupportUpdateInputVo
+{
+    public string? SupportPhone { get; set; }
+    public string? SupportEmail { get; set; }
+}
+
+public class LocationSupportGetOutputDto
+{
+    public string Id { get; set; } = string.Empty;
+    public string SupportPhone { get; set; } = string.Empty;
+    public string SupportEmail { get; set; } = string.Empty;
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace FoodLabeling.Application.Contracts;
+
+public class FoodLabelingApplicationContractsModule : AbpModule
+{
+}

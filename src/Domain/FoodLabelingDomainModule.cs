@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace FoodLabeling.Domain;
+
+public class FoodLabelingDomainModule : AbpModule
+{
+}
