@@ -8,9 +8,8 @@ public class StartTests(HostFixture host)
     [Fact]
     public async Task Demo_greets_by_name()
     {
-        var response = await host.Api().Client.PostAsync("/api/app/food-label-demo/hello?name=Ann", null);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.StartsWith("Hello, Ann! This is FoodLabeling US module. Server time: ", text);
+        var greeting = await host.Api().PostAsync("/api/app/food-label-demo/hello?name=Ann");
+        Assert.StartsWith("Hello, Ann! This is FoodLabeling US module. Server time: ", greeting.GetString());
     }
 
     [Fact]
