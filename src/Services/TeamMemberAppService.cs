@@ -80,7 +80,7 @@ namespace FoodLabeling.Application.Services
             var locationIds = assignedRows.Select(x => x.LocationId).Distinct().ToList();
             var assignedLocationEntities = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
                 .Where(x => !x.IsDeleted)
-                .WhereIF(locationIds.Count > 0, x => locationIds.Contains(x.Id.ToString()))
+                .Where(x => locationIds.Contains(x.Id.ToString()))
                 .Select(x => new
                 {
                     x.Id,
