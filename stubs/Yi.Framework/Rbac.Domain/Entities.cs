@@ -56,7 +56,7 @@ public class EncryPasswordValueObject(UserAggregateRoot user)
 }
 
 [SugarTable("Role")]
-public class RoleAggregateRoot : IEntity<Guid>
+public class RoleAggregateRoot : IEntity<Guid>, Volo.Abp.ISoftDelete
 {
     [SugarColumn(IsPrimaryKey = true)]
     public Guid Id { get; set; }

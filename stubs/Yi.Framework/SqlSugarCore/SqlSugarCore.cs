@@ -34,8 +34,15 @@ public class SqlSugarRepository<TEntity>(ISqlSugarDbContext context) : ISqlSugar
     }
 
     public async Task<bool> UpdateAsync(TEntity updateObj) => await _Db.Updateable(updateObj).ExecuteCommandAsync() > 0;
+    // Soft-delete entities (ISoftDelete) only get IsDeleted = true, as RbacRoleAppService's name/code check expects.
     public async Task<bool> DeleteAsync(Expression<Func<TEntity, bool>> whereExpression) =>
-        await _Db.Deleteable<TEntity>().Where(whereExpression).ExecuteCommandAsync() > 0;
+        typeof(Volo.Abp.ISoftDelete).IsAssignableFrom(typeof(TEntity))
+            ? await _Db.Updateable<TEntity>().SetColumns(SoftDeleted()).Where(whereExpression).ExecuteCommandAsync() > 0
+            : await _Db.Deleteable<TEntity>().Where(whereExpression).ExecuteCommandAsync() > 0;
+
+    private static Expression<Func<TEntity, TEntity>> SoftDeleted() => Expression.Lambda<Func<TEntity, TEntity>>(
+        Expression.MemberInit(Expression.New(typeof(TEntity)), Expression.Bind(typeof(TEntity).GetProperty("IsDeleted")!, Expression.Constant(true))),
+        Expression.Parameter(typeof(TEntity), "x"));
 }
 
 public class SqlSugarRepository<TEntity, TKey>(ISqlSugarDbContext context)
