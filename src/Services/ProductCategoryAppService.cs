@@ -386,11 +386,11 @@ public class ProductCategoryAppService : ApplicationService, IProductCategoryApp
     private static PagedResultWithPageDto<T> BuildPagedResult<T>(int skipCount, int maxResultCount, int total, List<T> items)
     {
         // A pageSize of 0 or less falls back to the number of items returned. For example, skip
-        // 20, size 10 and total 25 gives page 3 of 3. If the size is 0 or less and no items come
+        // 3, size 10 and total 25 gives page 3 of 3. If the size is 0 or less and no items come
         // back, pageSize is 0, so the page is 1 and total pages are 0. This avoids dividing by
         // zero.
         var pageSize = maxResultCount <= 0 ? items.Count : maxResultCount;
-        var pageIndex = pageSize <= 0 ? 1 : (skipCount / pageSize) + 1;
+        var pageIndex = pageSize <= 0 ? 1 : PagedQueryConvention.PageIndexFromSkipCount(skipCount);
         var totalPages = pageSize <= 0 ? 0 : (int)Math.Ceiling(total / (double)pageSize);
 
         return new PagedResultWithPageDto<T>
