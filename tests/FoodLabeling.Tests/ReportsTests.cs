@@ -1,9 +1,6 @@
 using System.Globalization;
-using System.IO.Compression;
 using System.Net;
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace FoodLabeling.Tests;
@@ -119,7 +116,7 @@ public class ReportsTests(HostFixture host)
         var (type, name, body) = await FileAsync(app, "/api/app/reports/export-print-log-pdf", new { });
         Assert.Equal("application/pdf", type);
         Assert.Matches(@"^print-log_\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}\.pdf$", name);
-        var text = PdfText(body);
+        var text = PdfText.Text(body);
         Assert.StartsWith("Print Log Label ID Product Category Template Printed At Printed By Location Expiry ", text);
         Assert.Contains($"{w.LabelA} Milk {w.U} Dairy {w.U} 2x3inch Tpl {w.U} {Today:yyyy-MM-dd} 09:00 Ann Baker Store A {w.U} (S", text);
         Assert.Contains($"{w.LabelB} Bread {w.U} Prep {w.U} 2x3inch Tpl {w.U} {Today.AddDays(-1):yyyy-MM-dd} 08:00 Ann Baker Store B {w.U} (S", text);
@@ -130,7 +127,7 @@ public class ReportsTests(HostFixture host)
         {
             var (emptyType, _, empty) = await FileAsync(app, "/api/app/reports/export-print-log-pdf", filter);
             Assert.Equal("application/pdf", emptyType);
-            Assert.Equal("No data for current filters.", PdfText(empty));
+            Assert.Equal("No data for current filters.", PdfText.Text(empty));
         }
     }
 
@@ -143,7 +140,7 @@ public class ReportsTests(HostFixture host)
 
         Assert.Equal("Result set is too large for PDF export (5001 rows, max 5000). Please narrow the date range or filters.",
             await app.ErrorAsync(HttpMethod.Post, "/api/app/reports/export-print-log-pdf", new { }));
-        Assert.Equal("No data for current filters.", PdfText((await FileAsync(app, "/api/app/reports/export-print-log-pdf",
+        Assert.Equal("No data for current filters.", PdfText.Text((await FileAsync(app, "/api/app/reports/export-print-log-pdf",
             new { endDate = Today.AddDays(-3) })).Body));
         var (_, _, xlsx) = await FileAsync(app, "/api/app/reports/export-print-log-excel");
         using var book = new XLWorkbook(new MemoryStream(xlsx));
@@ -239,7 +236,7 @@ public class ReportsTests(HostFixture host)
                      "Avg daily: 2 (prev: 0, Δ%: 100%) " +
                      $"By category: Category Count Prep {w.U} 4 " +
                      $"Daily trend: Date Count {Today.AddDays(-1):yyyy-MM-dd} 1 {Today:yyyy-MM-dd} 3 " +
-                     $"Most used products: Product Category Total % Milk {w.U} Dairy {w.U} 3 75 Bread {w.U} 1 25", PdfText(body));
+                     $"Most used products: Product Category Total % Milk {w.U} Dairy {w.U} 3 75 Bread {w.U} 1 25", PdfText.Text(body));
     }
 
     [Fact]
@@ -358,34 +355,5 @@ public class ReportsTests(HostFixture host)
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
         return (response.Content.Headers.ContentType!.MediaType!, response.Content.Headers.ContentDisposition!.FileName!.Trim('"'),
             await response.Content.ReadAsByteArrayAsync());
-    }
-
-    /// <summary>The text runs of a PDF in drawing order, joined by spaces: glyph ids mapped through the fonts' ToUnicode maps.</summary>
-    private static string PdfText(byte[] pdf)
-    {
-        var raw = Encoding.Latin1.GetString(pdf);
-        var streams = Regex.Matches(raw, @"(?<!end)stream\r?\n").Select(m =>
-        {
-            try
-            {
-                using var z = new ZLibStream(new MemoryStream(pdf, m.Index + m.Length, raw.IndexOf("endstream", m.Index, StringComparison.Ordinal) - m.Index - m.Length), CompressionMode.Decompress);
-                return new StreamReader(z, Encoding.Latin1).ReadToEnd();
-            }
-            catch (InvalidDataException)
-            {
-                return "";
-            }
-        }).ToList();
-        var map = new Dictionary<int, char>();
-        foreach (Match m in Regex.Matches(string.Concat(streams.Where(s => s.Contains("begincmap"))), "<([0-9A-F]{4})><([0-9A-F]{4})><([0-9A-F]{4})>"))
-        {
-            for (int g = Convert.ToInt32(m.Groups[1].Value, 16), c = Convert.ToInt32(m.Groups[3].Value, 16); g <= Convert.ToInt32(m.Groups[2].Value, 16); g++, c++)
-            {
-                map.TryAdd(g, (char)c);
-            }
-        }
-
-        return string.Join(" ", streams.SelectMany(s => Regex.Matches(s, @"<([0-9A-F\s]*)> Tj")).Select(m =>
-            string.Concat(Regex.Replace(m.Groups[1].Value, @"\s", "").Chunk(4).Select(g => map[Convert.ToInt32(new string(g), 16)]))));
     }
 }

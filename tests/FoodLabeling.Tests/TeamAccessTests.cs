@@ -1,7 +1,4 @@
-using System.IO.Compression;
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using FoodLabeling.Application.Options;
 using Microsoft.AspNetCore.Hosting;
@@ -233,7 +230,7 @@ public class TeamAccessTests(HostFixture host)
         var response = await api.SendAsync(HttpMethod.Post, $"{Members}/export-team-members-pdf?keyword={tag}&sorting=Name%20desc");
         Assert.Equal("application/pdf", response.Content.Headers.ContentType!.MediaType);
         Assert.Matches(@"^team-members_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d\.pdf$", response.Content.Headers.ContentDisposition!.FileNameStar);
-        var lines = PdfLines(await response.Content.ReadAsByteArrayAsync());
+        var lines = PdfText.Runs(await response.Content.ReadAsByteArrayAsync()).Select(x => x.Trim()).ToArray();
 
         Assert.Equal(["Team Members", "Name", "Email", "Phone", "Role", "Assigned Locations", "Status"], lines[..7]);
         // Cells that wrap come as several runs, so the rows are compared as one text.
@@ -385,18 +382,4 @@ public class TeamAccessTests(HostFixture host)
     private static MultipartFormDataContent Upload(byte[] file, string name) => new() { { new ByteArrayContent(file), "file", name } };
 
     private static Task<JsonElement> ImportAsync(Api api, byte[] workbook) => api.PostAsync(Import, Upload(workbook, "members.xlsx"));
-
-    // PDFsharp's text runs ("<glyph ids> Tj") in drawing order, read through the fonts' ToUnicode ranges.
-    private static string[] PdfLines(byte[] pdf)
-    {
-        var raw = Encoding.Latin1.GetString(pdf);
-        var streams = Regex.Matches(raw, "stream\r?\n").Select(m => m.Index + m.Length).Where(start => pdf[start] == 0x78).Select(start =>
-            new StreamReader(new ZLibStream(new MemoryStream(pdf, start, raw.IndexOf("endstream", start, StringComparison.Ordinal) - start), CompressionMode.Decompress), Encoding.Latin1).ReadToEnd())
-            .ToList();
-        var glyphs = new Dictionary<string, char>();
-        foreach (Match m in streams.Where(s => s.Contains("beginbfrange")).SelectMany(s => Regex.Matches(s, "<([0-9A-F]{4})><[0-9A-F]{4}><([0-9A-F]{4})>")))
-            glyphs.TryAdd(m.Groups[1].Value, (char)Convert.ToInt32(m.Groups[2].Value, 16));
-        return streams.SelectMany(s => Regex.Matches(s, "<([0-9A-F]*)> Tj"))
-            .Select(m => string.Concat(m.Groups[1].Value.Chunk(4).Select(g => glyphs[new string(g)])).Trim()).ToArray();
-    }
 }
