@@ -60,12 +60,10 @@ public class EntityColumnInfo
 
 public class RefAsync<T>
 {
-    public RefAsync() { }
     public RefAsync(T value) => Value = value;
     public T Value { get; set; } = default!;
     public static implicit operator RefAsync<T>(T value) => new(value);
     public static implicit operator T(RefAsync<T> value) => value.Value;
-    public override string? ToString() => Value?.ToString();
 }
 
 public enum OrderByType

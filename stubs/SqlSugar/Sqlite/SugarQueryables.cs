@@ -36,7 +36,6 @@ internal sealed class SugarQueryable<T, T2>(QueryCore core) : ISugarQueryable<T,
     public ISugarQueryable<T, T2> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
     public ISugarQueryable<T, T2> OrderBy(Expression<Func<T, T2, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
     public ISugarQueryable<T, T2> OrderByDescending(Expression<Func<T, T2, object>> expression) => OrderBy(expression, OrderByType.Desc);
-    public ISugarQueryable<T, T2> GroupBy(Expression<Func<T, T2, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
     public ISugarQueryable<T, T2, T3> InnerJoin<T3>(Expression<Func<T, T2, T3, bool>> joinExpression) => new SugarQueryable<T, T2, T3>(core.Join(joinExpression, typeof(T3), false));
@@ -47,13 +46,7 @@ internal sealed class SugarQueryable<T, T2, T3>(QueryCore core) : ISugarQueryabl
 {
     public ISugarQueryable<T, T2, T3> Where(Expression<Func<T, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3> Where(Expression<Func<T, T2, T3, bool>> expression) { core.Where(expression); return this; }
-    public ISugarQueryable<T, T2, T3> WhereIF(bool isWhere, Expression<Func<T, T2, T3, bool>> expression) => isWhere ? Where(expression) : this;
-    public ISugarQueryable<T, T2, T3> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
-    public ISugarQueryable<T, T2, T3> OrderBy(Expression<Func<T, T2, T3, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
-    public ISugarQueryable<T, T2, T3> OrderByDescending(Expression<Func<T, T2, T3, object>> expression) => OrderBy(expression, OrderByType.Desc);
-    public ISugarQueryable<T, T2, T3> GroupBy(Expression<Func<T, T2, T3, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
-    public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
     public ISugarQueryable<T, T2, T3, T4> InnerJoin<T4>(Expression<Func<T, T2, T3, T4, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4>(core.Join(joinExpression, typeof(T4), false));
     public ISugarQueryable<T, T2, T3, T4> LeftJoin<T4>(Expression<Func<T, T2, T3, T4, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4>(core.Join(joinExpression, typeof(T4), true));
 }
@@ -63,12 +56,7 @@ internal sealed class SugarQueryable<T, T2, T3, T4>(QueryCore core) : ISugarQuer
     public ISugarQueryable<T, T2, T3, T4> Where(Expression<Func<T, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4> Where(Expression<Func<T, T2, T3, T4, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, bool>> expression) => isWhere ? Where(expression) : this;
-    public ISugarQueryable<T, T2, T3, T4> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
-    public ISugarQueryable<T, T2, T3, T4> OrderBy(Expression<Func<T, T2, T3, T4, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
-    public ISugarQueryable<T, T2, T3, T4> OrderByDescending(Expression<Func<T, T2, T3, T4, object>> expression) => OrderBy(expression, OrderByType.Desc);
-    public ISugarQueryable<T, T2, T3, T4> GroupBy(Expression<Func<T, T2, T3, T4, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
-    public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
     public ISugarQueryable<T, T2, T3, T4, T5> InnerJoin<T5>(Expression<Func<T, T2, T3, T4, T5, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5>(core.Join(joinExpression, typeof(T5), false));
     public ISugarQueryable<T, T2, T3, T4, T5> LeftJoin<T5>(Expression<Func<T, T2, T3, T4, T5, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5>(core.Join(joinExpression, typeof(T5), true));
 }
@@ -77,12 +65,7 @@ internal sealed class SugarQueryable<T, T2, T3, T4, T5>(QueryCore core) : ISugar
 {
     public ISugarQueryable<T, T2, T3, T4, T5> Where(Expression<Func<T, T2, T3, T4, T5, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4, T5> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, T5, bool>> expression) => isWhere ? Where(expression) : this;
-    public ISugarQueryable<T, T2, T3, T4, T5> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5> OrderBy(Expression<Func<T, T2, T3, T4, T5, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5> OrderByDescending(Expression<Func<T, T2, T3, T4, T5, object>> expression) => OrderBy(expression, OrderByType.Desc);
-    public ISugarQueryable<T, T2, T3, T4, T5> GroupBy(Expression<Func<T, T2, T3, T4, T5, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, T5, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
-    public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
     public ISugarQueryable<T, T2, T3, T4, T5, T6> InnerJoin<T6>(Expression<Func<T, T2, T3, T4, T5, T6, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6>(core.Join(joinExpression, typeof(T6), false));
     public ISugarQueryable<T, T2, T3, T4, T5, T6> LeftJoin<T6>(Expression<Func<T, T2, T3, T4, T5, T6, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6>(core.Join(joinExpression, typeof(T6), true));
 }
@@ -91,9 +74,6 @@ internal sealed class SugarQueryable<T, T2, T3, T4, T5, T6>(QueryCore core) : IS
 {
     public ISugarQueryable<T, T2, T3, T4, T5, T6> Where(Expression<Func<T, T2, T3, T4, T5, T6, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4, T5, T6> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, T5, T6, bool>> expression) => isWhere ? Where(expression) : this;
-    public ISugarQueryable<T, T2, T3, T4, T5, T6> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5, T6> OrderBy(Expression<Func<T, T2, T3, T4, T5, T6, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5, T6> OrderByDescending(Expression<Func<T, T2, T3, T4, T5, T6, object>> expression) => OrderBy(expression, OrderByType.Desc);
     public ISugarQueryable<T, T2, T3, T4, T5, T6> GroupBy(Expression<Func<T, T2, T3, T4, T5, T6, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, T5, T6, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
@@ -105,10 +85,7 @@ internal sealed class SugarQueryable<T, T2, T3, T4, T5, T6, T7>(QueryCore core) 
 {
     public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> Where(Expression<Func<T, T2, T3, T4, T5, T6, T7, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, T5, T6, T7, bool>> expression) => isWhere ? Where(expression) : this;
-    public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> OrderBy(string orderByText) { core.OrderBy(orderByText); return this; }
     public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> OrderBy(Expression<Func<T, T2, T3, T4, T5, T6, T7, object>> expression, OrderByType type = OrderByType.Asc) { core.OrderBy(expression, type == OrderByType.Desc); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> OrderByDescending(Expression<Func<T, T2, T3, T4, T5, T6, T7, object>> expression) => OrderBy(expression, OrderByType.Desc);
-    public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> GroupBy(Expression<Func<T, T2, T3, T4, T5, T6, T7, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, T5, T6, T7, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
 }

@@ -5,8 +5,6 @@ namespace Volo.Abp.Caching;
 
 public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
 {
-    Task<TCacheItem?> GetAsync(TCacheKey key);
-    Task SetAsync(TCacheKey key, TCacheItem value);
     Task RemoveAsync(TCacheKey key);
 }
 
@@ -14,14 +12,6 @@ public class MemoryDistributedCache<TCacheItem, TCacheKey> : IDistributedCache<T
     where TCacheItem : class where TCacheKey : notnull
 {
     private readonly ConcurrentDictionary<TCacheKey, TCacheItem> _items = new();
-
-    public Task<TCacheItem?> GetAsync(TCacheKey key) => Task.FromResult(_items.GetValueOrDefault(key));
-
-    public Task SetAsync(TCacheKey key, TCacheItem value)
-    {
-        _items[key] = value;
-        return Task.CompletedTask;
-    }
 
     public Task RemoveAsync(TCacheKey key)
     {
