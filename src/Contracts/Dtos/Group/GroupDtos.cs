@@ -37,9 +37,6 @@ public class GroupCreateInputVo
     public bool State { get; set; }
 }
 
-public class GroupUpdateInputVo
+public class GroupUpdateInputVo : GroupCreateInputVo
 {
-    public string? GroupName { get; set; }
-    public string? PartnerId { get; set; }
-    public bool State { get; set; }
 }

@@ -49,15 +49,6 @@ public class LabelCategoryCreateInputVo
     public int OrderNum { get; set; }
 }
 
-public class LabelCategoryUpdateInputVo
+public class LabelCategoryUpdateInputVo : LabelCategoryCreateInputVo
 {
-    public string? CategoryCode { get; set; }
-    public string? CategoryName { get; set; }
-    public string? DisplayText { get; set; }
-    public string? ButtonAppearance { get; set; }
-    public string? CategoryPhotoUrl { get; set; }
-    public string? AvailabilityType { get; set; }
-    public List<string>? LocationIds { get; set; }
-    public bool State { get; set; }
-    public int OrderNum { get; set; }
 }

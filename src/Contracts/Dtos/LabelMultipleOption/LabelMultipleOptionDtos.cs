@@ -38,11 +38,6 @@ public class LabelMultipleOptionCreateInputVo
     public int OrderNum { get; set; }
 }
 
-public class LabelMultipleOptionUpdateInputVo
+public class LabelMultipleOptionUpdateInputVo : LabelMultipleOptionCreateInputVo
 {
-    public string? OptionCode { get; set; }
-    public string? OptionName { get; set; }
-    public string? OptionValuesJson { get; set; }
-    public bool State { get; set; }
-    public int OrderNum { get; set; }
 }

@@ -35,10 +35,6 @@ public class LabelTypeCreateInputVo
     public int OrderNum { get; set; }
 }
 
-public class LabelTypeUpdateInputVo
+public class LabelTypeUpdateInputVo : LabelTypeCreateInputVo
 {
-    public string? TypeCode { get; set; }
-    public string? TypeName { get; set; }
-    public bool State { get; set; }
-    public int OrderNum { get; set; }
 }

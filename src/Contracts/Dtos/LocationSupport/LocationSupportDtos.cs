@@ -6,10 +6,8 @@ public class LocationSupportCreateInputVo
     public string? SupportEmail { get; set; }
 }
 
-public class LocationSupportUpdateInputVo
+public class LocationSupportUpdateInputVo : LocationSupportCreateInputVo
 {
-    public string? SupportPhone { get; set; }
-    public string? SupportEmail { get; set; }
 }
 
 public class LocationSupportGetOutputDto

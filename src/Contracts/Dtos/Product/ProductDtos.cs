@@ -20,14 +20,8 @@ public class ProductCreateInputVo
 }
 
 // LocationIds: null keeps the existing store links.
-public class ProductUpdateInputVo
+public class ProductUpdateInputVo : ProductCreateInputVo
 {
-    public string? ProductName { get; set; }
-    public string? ProductCode { get; set; }
-    public string? CategoryId { get; set; }
-    public string? ProductImageUrl { get; set; }
-    public bool State { get; set; }
-    public List<string>? LocationIds { get; set; }
 }
 
 public class ProductBulkUpdateItemVo : ProductUpdateInputVo

@@ -21,17 +21,8 @@ public class ProductCategoryCreateInputVo
     public int OrderNum { get; set; }
 }
 
-public class ProductCategoryUpdateInputVo
+public class ProductCategoryUpdateInputVo : ProductCategoryCreateInputVo
 {
-    public string? CategoryCode { get; set; }
-    public string? CategoryName { get; set; }
-    public string? DisplayText { get; set; }
-    public string? ButtonAppearance { get; set; }
-    public string? CategoryPhotoUrl { get; set; }
-    public string? AvailabilityType { get; set; }
-    public List<string>? LocationIds { get; set; }
-    public bool State { get; set; }
-    public int OrderNum { get; set; }
 }
 
 public class ProductCategoryGetListOutputDto

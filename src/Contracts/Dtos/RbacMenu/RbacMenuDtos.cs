@@ -31,17 +31,8 @@ public class RbacMenuCreateInputVo
     public bool State { get; set; }
 }
 
-public class RbacMenuUpdateInputVo
+public class RbacMenuUpdateInputVo : RbacMenuCreateInputVo
 {
-    public string? MenuName { get; set; }
-    public string? ParentId { get; set; }
-    public int MenuType { get; set; }
-    public int MenuSource { get; set; }
-    public string? PermissionCode { get; set; }
-    public string? Router { get; set; }
-    public string? Component { get; set; }
-    public int OrderNum { get; set; }
-    public bool State { get; set; }
 }
 
 public class RbacMenuTreeDto

@@ -38,12 +38,6 @@ public class RbacRoleCreateInputVo
     public int OrderNum { get; set; }
 }
 
-public class RbacRoleUpdateInputVo
+public class RbacRoleUpdateInputVo : RbacRoleCreateInputVo
 {
-    public string? RoleName { get; set; }
-    public string? RoleCode { get; set; }
-    public string? Remark { get; set; }
-    public int DataScope { get; set; }
-    public bool State { get; set; }
-    public int OrderNum { get; set; }
 }
