@@ -46,17 +46,9 @@ public class LabelGetOutputDto
     public List<string> ProductIds { get; set; } = new();
 }
 
-public class LabelCreateInputVo
+public class LabelCreateInputVo : LabelUpdateInputVo
 {
     public string? LabelCode { get; set; }
-    public string? LabelName { get; set; }
-    public List<string>? ProductIds { get; set; }
-    public string? TemplateCode { get; set; }
-    public string? LocationId { get; set; }
-    public string? LabelCategoryId { get; set; }
-    public string? LabelTypeId { get; set; }
-    public bool State { get; set; }
-    public object? LabelInfoJson { get; set; }
 }
 
 public class LabelUpdateInputVo

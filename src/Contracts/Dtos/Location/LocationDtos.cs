@@ -11,22 +11,9 @@ public class LocationGetListInputVo : PagedQueryInputVo
     public bool? State { get; set; }
 }
 
-public class LocationCreateInputVo
+public class LocationCreateInputVo : LocationUpdateInputVo
 {
-    public string? Partner { get; set; }
-    public string? GroupName { get; set; }
     public string? LocationCode { get; set; }
-    public string? LocationName { get; set; }
-    public string? Street { get; set; }
-    public string? City { get; set; }
-    public string? StateCode { get; set; }
-    public string? Country { get; set; }
-    public string? ZipCode { get; set; }
-    public string? Phone { get; set; }
-    public string? Email { get; set; }
-    public decimal? Latitude { get; set; }
-    public decimal? Longitude { get; set; }
-    public bool State { get; set; }
 }
 
 public class LocationUpdateInputVo
