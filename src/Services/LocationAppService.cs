@@ -300,6 +300,7 @@ public partial class LocationAppService : ApplicationService, ILocationAppServic
             }
         }
 
+        result.FailCount += parseErrors.Count;
         result.Errors.InsertRange(0, parseErrors);
 
         return result;

@@ -516,6 +516,7 @@ public class ProductAppService : ApplicationService, IProductAppService
 
         // Parse errors go first so the error list starts with sheet-level problems and then
         // follows row order.
+        result.FailCount += parseErrors.Count;
         result.Errors.InsertRange(0, parseErrors);
         return result;
     }

@@ -367,6 +367,7 @@ namespace FoodLabeling.Application.Services
                     }
                 }
 
+                result.FailCount += parseErrors.Count;
                 result.Errors.InsertRange(0, parseErrors);
                 return result;
             }

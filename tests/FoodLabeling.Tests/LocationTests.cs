@@ -137,7 +137,7 @@ public class LocationTests(HostFixture host)
             StoreRow("Imp", taken, "Again"), StoreRow("Imp", "", "No Code"), StoreRow("Imp", bad, "", "north", "x"),
             StoreRow("Imp", good2, "Good Two")));
 
-        Assert.Equal((2, 1), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
+        Assert.Equal((2, 5), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
         Assert.Equal(["5:第 5 行：Location ID 不能为空", "6:第 6 行：Location Name 不能为空", "6:第 6 行：Latitude 格式不正确", "6:第 6 行：Longitude 格式不正确", "4:Location ID已存在"],
             result.GetProperty("errors").EnumerateArray().Select(e => $"{e.GetProperty("rowNumber").GetInt32()}:{e.GetProperty("message").GetString()}"));
         var made = Assert.Single((await api.GetAsync($"/api/app/location?keyword={good1}")).GetProperty("items").EnumerateArray());

@@ -130,7 +130,7 @@ public class ProductTests(HostFixture host)
             ["Nowhere", category, $"{tag} Five", ""], [missing.ToString(), category, $"{tag} Six", ""], [$"{tag}-D", category, $"{tag} Seven", ""],
             ["", category, $"{tag} Eight", $"{tag}-1"], ["", "", $"{tag} Nine", ""], ["", category, "", "x"]));
 
-        Assert.Equal((2, 6), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
+        Assert.Equal((2, 8), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
         Assert.Equal(["11:第 11 行：Product Category 不能为空", "12:第 12 行：Product 不能为空", "5:未找到产品分类「Nope」",
             $"6:产品分类「{tag} twin」存在多条记录，请在系统中使用唯一名称", "7:未找到门店：Nowhere", $"8:未找到门店 Id：{missing}",
             $"9:门店「{tag}-D」存在多条匹配，请使用 Location Code 或 Guid", "10:产品编码已存在"], Errors(result));

@@ -132,7 +132,7 @@ public class TeamAccessTests(HostFixture host)
             ["Gus", $"gus{tag}@example.com", "", "", "", roleName, "NOPE" + tag, ""],
             ["Hal", $"hal{tag}@example.com", "", "", "", roleName, missing.ToString(), ""]));
 
-        Assert.Equal("2|2", Props(result, "successCount", "failCount"));
+        Assert.Equal("2|7", Props(result, "successCount", "failCount"));
         Assert.Equal([
             "5 第 5 行：Email 不能为空", "5 第 5 行：登录账号不能为空（可填 UserName 列，否则使用 Email）", "5 第 5 行：Phone 格式不正确（需为数字）",
             "5 第 5 行：未找到角色「Nobody」，请与系统角色名称一致", "5 第 5 行：Assigned Locations 不能为空（多个门店可用分号、竖线或换行分隔）",
