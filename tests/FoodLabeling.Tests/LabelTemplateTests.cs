@@ -36,6 +36,23 @@ public class LabelTemplateTests(HostFixture host)
     }
 
     [Fact]
+    public async Task List_shows_live_templates_newest_edit_first_narrowed_by_keyword_and_paged()
+    {
+        var api = host.Api();
+        var tag = Seed.Unique("L");
+        var (older, newer) = ($"{tag}A", $"{tag}B");
+        await api.PostAsync(Url, new { templateCode = older, templateName = "Older" });
+        await api.PostAsync(Url, new { templateCode = newer, templateName = "Newer" });
+
+        Assert.Equal([newer, older], Values((await api.GetAsync($"{Url}?SkipCount=1&MaxResultCount=10&Keyword={tag}")).GetProperty("items"), "id"));
+        Assert.Equal([older], Values((await api.GetAsync($"{Url}?Keyword={older}")).GetProperty("items"), "templateCode"));
+        var page = await api.GetAsync($"{Url}?SkipCount=2&MaxResultCount=1&Keyword={tag}");
+        Assert.Equal((2, 2L, older), (page.GetProperty("pageIndex").GetInt32(), page.GetProperty("totalCount").GetInt64(), Text(page.GetProperty("items")[0], "id")));
+        await api.DeleteAsync($"{Url}/{newer}");
+        Assert.Equal([older], Values((await api.GetAsync($"{Url}?Keyword={tag}")).GetProperty("items"), "id"));
+    }
+
+    [Fact]
     public async Task Update_rebuilds_elements_stores_and_product_defaults_and_bumps_the_version()
     {
         var api = host.Api();

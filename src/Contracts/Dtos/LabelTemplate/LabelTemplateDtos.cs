@@ -1,3 +1,5 @@
+using FoodLabeling.Application.Contracts.Dtos.Common;
+
 namespace FoodLabeling.Application.Contracts.Dtos.LabelTemplate;
 
 public class LabelTemplatePreviewDto
@@ -83,4 +85,24 @@ public class LabelTemplateCreateInputVo
 public class LabelTemplateUpdateInputVo : LabelTemplateCreateInputVo
 {
     public List<LabelTemplateProductDefaultDto>? TemplateProductDefaults { get; set; }
+}
+
+public class LabelTemplateGetListInputVo : PagedQueryInputVo
+{
+    public string? Keyword { get; set; }
+}
+
+public class LabelTemplateGetListOutputDto
+{
+    public string Id { get; set; } = string.Empty;
+    public string TemplateCode { get; set; } = string.Empty;
+    public string TemplateName { get; set; } = string.Empty;
+    public string? LabelType { get; set; }
+    public string Unit { get; set; } = string.Empty;
+    public decimal Width { get; set; }
+    public decimal Height { get; set; }
+    public string AppliedLocationType { get; set; } = string.Empty;
+    public bool State { get; set; }
+    public int VersionNo { get; set; }
+    public DateTime LastEdited { get; set; }
 }
