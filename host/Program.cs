@@ -8,6 +8,7 @@ using SqlSugar.Sqlite;
 using Volo.Abp;
 using Yi.Framework.Rbac.Domain.Entities;
 using Yi.Framework.Rbac.Domain.Shared.Options;
+using Yi.Framework.SqlSugarCore.Abstractions;
 
 var builder = WebApplication.CreateBuilder(args);
 const string importDirKey = "FoodLabeling:BatchImport:TemplateDirectory";
@@ -30,6 +31,20 @@ var app = builder.Build();
 abp.Initialize(app.Services);
 SugarSchema.CreateTables(builder.Configuration.GetConnectionString("Default")!,
     [typeof(FoodLabelingApplicationModule).Assembly, typeof(UserAggregateRoot).Assembly]);
+
+// The reports' administrator: ReportsAppService shows every user's print tasks to this user id.
+using (var scope = app.Services.CreateScope())
+{
+    var users = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<UserAggregateRoot, Guid>>();
+    var adminId = Guid.Parse("515463a6-6d36-d3b2-2932-3a1d794ee709");
+    if (!await users.IsAnyAsync(x => x.Id == adminId))
+    {
+        var admin = new UserAggregateRoot { Id = adminId, UserName = "admin", State = true };
+        admin.EncryPassword.Password = builder.Configuration["FoodLabeling:AdminPassword"]!;
+        admin.BuildPassword();
+        await users.InsertAsync(admin);
+    }
+}
 
 // PictureAppService writes to the server folder when it exists, else under the content root.
 const string serverPictureRoot = "/www/wwwroot/FoodLabelingManagementUs/picture";

@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using ClosedXML.Excel;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace FoodLabeling.Tests;
 
@@ -11,7 +13,6 @@ namespace FoodLabeling.Tests;
 public class ReportsTests(HostFixture host)
 {
     private const string Password = "Secret123!";
-    private const string AdminId = "515463a6-6d36-d3b2-2932-3a1d794ee709";
     private const string PrintLog = "/api/app/reports/print-log-list";
     private static readonly DateTime Today = DateTime.Today;
 
@@ -76,12 +77,12 @@ public class ReportsTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Only_the_admin_id_sees_other_members_tasks_and_strangers_are_refused()
+    public async Task The_admin_made_at_start_sees_other_members_tasks_and_strangers_are_refused()
     {
         var w = await WorldAsync();
         var (_, ann) = await MemberAsync(w);
         var (_, bob) = await MemberAsync(w);
-        var (_, admin) = await MemberAsync(w, asAdmin: true);
+        var admin = host.Api(await Seed.TokenAsync(host.Api(), "admin", host.Services.GetRequiredService<IConfiguration>()["FoodLabeling:AdminPassword"]!));
         var annTasks = await PrintAsync(ann, w.StoreA, w.LabelA, Today.AddHours(1));
         var bobTasks = await PrintAsync(bob, w.StoreA, w.LabelA, Today.AddHours(2), 2);
         async Task<string[]> Tasks(Api api) => (await api.GetAsync($"{PrintLog}?locationId={w.StoreA}"))
@@ -319,18 +320,11 @@ public class ReportsTests(HostFixture host)
         return w;
     }
 
-    /// <summary>A member bound to both stores, signed in. As admin, the member takes the admin user id the reports name.</summary>
-    private async Task<(string Email, Api App)> MemberAsync(World w, bool asAdmin = false)
+    /// <summary>A member bound to both stores, signed in.</summary>
+    private async Task<(string Email, Api App)> MemberAsync(World w)
     {
         var admin = host.Api();
-        var (id, email) = await Seed.MemberAsync(admin, Password, [w.StoreA, w.StoreB]);
-        if (asAdmin)
-        {
-            host.Sql("UPDATE \"User\" SET Id = @fresh WHERE Id = @admin", ("@fresh", Guid.NewGuid().ToString()), ("@admin", AdminId));
-            host.Sql("UPDATE \"User\" SET Id = @admin WHERE Id = @id", ("@admin", AdminId), ("@id", id));
-            host.Sql("UPDATE userlocation SET UserId = @admin WHERE UserId = @id", ("@admin", AdminId), ("@id", id));
-        }
-
+        var (_, email) = await Seed.MemberAsync(admin, Password, [w.StoreA, w.StoreB]);
         return (email, host.Api(await Seed.TokenAsync(admin, email, Password)));
     }
 
