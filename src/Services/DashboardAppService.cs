@@ -120,7 +120,7 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
             .LeftJoin<FlLabelDbEntity>((x, l) => x.LabelId == l.Id)
             .LeftJoin<FlProductDbEntity>((x, l, p) => x.ProductId == p.Id)
             .LeftJoin<FlLabelTemplateDbEntity>((x, l, p, tpl) => x.TemplateId == tpl.Id)
-            .Where((x, l, p, tpl) => x.PrintedAt.HasValue)
+            .Where(x => x.PrintedAt.HasValue)
             .Select((x, l, p, tpl) => new
             {
                 x.Id,

@@ -552,12 +552,12 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
             .InnerJoin<FlLabelDbEntity>((t, l) => t.LabelId == l.Id)
             .InnerJoin<FlLabelTypeDbEntity>((t, l, lt) => l.LabelTypeId == lt.Id)
             .LeftJoin<FlProductDbEntity>((t, l, lt, p) => t.ProductId == p.Id)
-            .InnerJoin<FlLabelTemplateDbEntity>((t, l, lt, p, tpl) => l.TemplateId == tpl.Id)
-            .Where((t, l, lt, p, tpl) => t.LocationId == locationId)
-            .WhereIF(!ReportsRoleHelper.IsAdminRole(CurrentUser), (t, l, lt, p, tpl) => t.CreatedBy == currentUserIdStr)
-            .WhereIF(input.BeginTime != null, (t, l, lt, p, tpl) => t.CreationTime >= Convert.ToDateTime(input.BeginTime!))
-            .WhereIF(input.EndTime != null, (t, l, lt, p, tpl) => t.CreationTime <= Convert.ToDateTime(input.EndTime!))
-            .WhereIF(!string.IsNullOrWhiteSpace(input.LabelCode), (t, l, lt, p, tpl) => l.LabelCode == input.LabelCode!.Trim())
+            .LeftJoin<FlLabelTemplateDbEntity>((t, l, lt, p, tpl) => l.TemplateId == tpl.Id)
+            .Where((t, l, lt, p) => t.LocationId == locationId)
+            .WhereIF(!ReportsRoleHelper.IsAdminRole(CurrentUser), (t, l, lt, p) => t.CreatedBy == currentUserIdStr)
+            .WhereIF(input.BeginTime != null, (t, l, lt, p) => t.CreationTime >= Convert.ToDateTime(input.BeginTime!))
+            .WhereIF(input.EndTime != null, (t, l, lt, p) => t.CreationTime <= Convert.ToDateTime(input.EndTime!))
+            .WhereIF(!string.IsNullOrWhiteSpace(input.LabelCode), (t, l, lt, p) => l.LabelCode == input.LabelCode!.Trim())
             .Select((t, l, lt, p, tpl) => new
             {
                 t.Id,

@@ -55,7 +55,6 @@ internal sealed class SugarQueryable<T, T2, T3, T4>(QueryCore core) : ISugarQuer
 {
     public ISugarQueryable<T, T2, T3, T4> Where(Expression<Func<T, bool>> expression) { core.Where(expression); return this; }
     public ISugarQueryable<T, T2, T3, T4> Where(Expression<Func<T, T2, T3, T4, bool>> expression) { core.Where(expression); return this; }
-    public ISugarQueryable<T, T2, T3, T4> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, bool>> expression) => isWhere ? Where(expression) : this;
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public ISugarQueryable<T, T2, T3, T4, T5> InnerJoin<T5>(Expression<Func<T, T2, T3, T4, T5, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5>(core.Join(joinExpression, typeof(T5), false));
     public ISugarQueryable<T, T2, T3, T4, T5> LeftJoin<T5>(Expression<Func<T, T2, T3, T4, T5, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5>(core.Join(joinExpression, typeof(T5), true));
@@ -63,8 +62,12 @@ internal sealed class SugarQueryable<T, T2, T3, T4>(QueryCore core) : ISugarQuer
 
 internal sealed class SugarQueryable<T, T2, T3, T4, T5>(QueryCore core) : ISugarQueryable<T, T2, T3, T4, T5>
 {
-    public ISugarQueryable<T, T2, T3, T4, T5> Where(Expression<Func<T, T2, T3, T4, T5, bool>> expression) { core.Where(expression); return this; }
-    public ISugarQueryable<T, T2, T3, T4, T5> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, T5, bool>> expression) => isWhere ? Where(expression) : this;
+    public ISugarQueryable<T, T2, T3, T4, T5> Where(Expression<Func<T, T2, T3, T4, bool>> expression)
+    {
+        core.Where(expression);
+        return this;
+    }
+    public ISugarQueryable<T, T2, T3, T4, T5> WhereIF(bool isWhere, Expression<Func<T, T2, T3, T4, bool>> expression) => isWhere ? Where(expression) : this;
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, T5, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public ISugarQueryable<T, T2, T3, T4, T5, T6> InnerJoin<T6>(Expression<Func<T, T2, T3, T4, T5, T6, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6>(core.Join(joinExpression, typeof(T6), false));
     public ISugarQueryable<T, T2, T3, T4, T5, T6> LeftJoin<T6>(Expression<Func<T, T2, T3, T4, T5, T6, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6>(core.Join(joinExpression, typeof(T6), true));
