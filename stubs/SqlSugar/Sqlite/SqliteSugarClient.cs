@@ -32,7 +32,7 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
         foreach (var p in parameters?.GetType().GetProperties() ?? [])
         {
             var value = p.GetValue(parameters);
-            if (value is IEnumerable list and not string and not byte[])
+            if (value is IEnumerable list and not string)
             {
                 var items = list.Cast<object?>().ToList();
                 var names = items.Select((_, i) => $"@{p.Name}{i}").ToList();

@@ -61,14 +61,12 @@ internal static class SugarValues
     {
         t = Nullable.GetUnderlyingType(t) ?? t;
         return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(Guid)
-            || t == typeof(DateTime) || t == typeof(DateTimeOffset) || t == typeof(TimeSpan) || t == typeof(byte[]);
+            || t == typeof(DateTime);
     }
 
     internal static string SqlType(Type t)
     {
         t = Nullable.GetUnderlyingType(t) ?? t;
-        if (t == typeof(double) || t == typeof(float)) return "REAL";
-        if (t == typeof(byte[])) return "BLOB";
         return t.IsPrimitive || t.IsEnum ? "INTEGER" : "TEXT";
     }
 
@@ -85,8 +83,6 @@ internal static class SugarValues
         Guid g => g.ToString("D"),
         bool b => b ? 1L : 0L,
         DateTime d => d.ToString(DateFormat, CultureInfo.InvariantCulture),
-        DateTimeOffset d => d.ToString("O", CultureInfo.InvariantCulture),
-        TimeSpan s => s.ToString("c", CultureInfo.InvariantCulture),
         decimal m => m.ToString(CultureInfo.InvariantCulture),
         Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture),
         _ => value
@@ -101,11 +97,9 @@ internal static class SugarValues
         var inv = CultureInfo.InvariantCulture;
         var text = value as string;
         if (t == typeof(string)) return Convert.ToString(value, inv);
-        if (t == typeof(Guid)) return value is byte[] bytes ? new Guid(bytes) : Guid.Parse(text ?? value.ToString()!);
+        if (t == typeof(Guid)) return Guid.Parse(text ?? value.ToString()!);
         if (t == typeof(bool)) return text != null && bool.TryParse(text, out var b) ? b : Convert.ToInt64(value, inv) != 0;
         if (t == typeof(DateTime)) return text != null ? DateTime.Parse(text, inv) : Convert.ToDateTime(value, inv);
-        if (t == typeof(DateTimeOffset)) return DateTimeOffset.Parse(Convert.ToString(value, inv)!, inv);
-        if (t == typeof(TimeSpan)) return TimeSpan.Parse(Convert.ToString(value, inv)!, inv);
         if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(value, inv));
         return Convert.ChangeType(value, t, inv);
     }
@@ -128,20 +122,9 @@ public static class SugarSchema
                 .GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
             var keys = table.Select(m => m.Key?.Name).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var key = keys.Count == 1 ? keys[0] : null;
-            var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using (var cmd = connection.CreateCommand())
-            {
-                cmd.CommandText = $"PRAGMA table_info({Quote(table.Key)})";
-                using var reader = cmd.ExecuteReader();
-                while (reader.Read()) existing.Add(reader.GetString(1));
-            }
-            var sql = existing.Count == 0
-                ? $"CREATE TABLE IF NOT EXISTS {Quote(table.Key)} ({string.Join(", ", columns.Select(c =>
+            var sql = $"CREATE TABLE IF NOT EXISTS {Quote(table.Key)} ({string.Join(", ", columns.Select(c =>
                     $"{Quote(c.Name)} {SugarValues.SqlType(c.Property.PropertyType)}"
-                    + (c.Name.Equals(key, StringComparison.OrdinalIgnoreCase) ? " PRIMARY KEY" : "")))})"
-                : string.Concat(columns.Where(c => !existing.Contains(c.Name)).Select(c =>
-                    $"ALTER TABLE {Quote(table.Key)} ADD COLUMN {Quote(c.Name)} {SugarValues.SqlType(c.Property.PropertyType)};"));
-            if (sql.Length == 0) continue;
+                    + (c.Name.Equals(key, StringComparison.OrdinalIgnoreCase) ? " PRIMARY KEY" : "")))})";
             using var create = connection.CreateCommand();
             create.CommandText = sql;
             create.ExecuteNonQuery();

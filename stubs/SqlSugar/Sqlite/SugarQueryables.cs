@@ -80,7 +80,6 @@ internal sealed class SugarQueryable<T, T2, T3, T4, T5, T6>(QueryCore core) : IS
     public ISugarQueryable<T, T2, T3, T4, T5, T6> GroupBy(Expression<Func<T, T2, T3, T4, T5, T6, object>> expression) { core.GroupBy(expression); return this; }
     public ISugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, T4, T5, T6, TResult>> expression) => new SugarQueryable<TResult>(core.Select(expression));
     public Task<int> CountAsync() => Task.FromResult(core.Rows().Count());
-    public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> InnerJoin<T7>(Expression<Func<T, T2, T3, T4, T5, T6, T7, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6, T7>(core.Join(joinExpression, typeof(T7), false));
     public ISugarQueryable<T, T2, T3, T4, T5, T6, T7> LeftJoin<T7>(Expression<Func<T, T2, T3, T4, T5, T6, T7, bool>> joinExpression) => new SugarQueryable<T, T2, T3, T4, T5, T6, T7>(core.Join(joinExpression, typeof(T7), true));
 }
 

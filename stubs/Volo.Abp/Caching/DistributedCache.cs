@@ -1,6 +1,5 @@
-// Stand-in for Volo.Abp.Caching: a typed cache, kept in memory.
-using System.Collections.Concurrent;
-
+// Stand-in for Volo.Abp.Caching: a typed cache. Nothing in this tree stores an item, so removing one
+// has nothing to remove.
 namespace Volo.Abp.Caching;
 
 public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
@@ -11,11 +10,5 @@ public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : cla
 public class MemoryDistributedCache<TCacheItem, TCacheKey> : IDistributedCache<TCacheItem, TCacheKey>
     where TCacheItem : class where TCacheKey : notnull
 {
-    private readonly ConcurrentDictionary<TCacheKey, TCacheItem> _items = new();
-
-    public Task RemoveAsync(TCacheKey key)
-    {
-        _items.TryRemove(key, out _);
-        return Task.CompletedTask;
-    }
+    public Task RemoveAsync(TCacheKey key) => Task.CompletedTask;
 }

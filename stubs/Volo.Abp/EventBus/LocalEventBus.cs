@@ -1,25 +1,13 @@
-// Stand-in for Volo.Abp.EventBus: the in-process event bus; events go to the registered handlers at once.
-using Microsoft.Extensions.DependencyInjection;
-
+// Stand-in for Volo.Abp.EventBus: the in-process event bus. Nothing in this tree handles an event, so
+// publishing one has nothing to call.
 namespace Volo.Abp.EventBus.Local;
-
-public interface ILocalEventHandler<in TEvent>
-{
-    Task HandleEventAsync(TEvent eventData);
-}
 
 public interface ILocalEventBus
 {
     Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class;
 }
 
-public class LocalEventBus(IServiceProvider serviceProvider) : ILocalEventBus
+public class LocalEventBus : ILocalEventBus
 {
-    public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class
-    {
-        foreach (var handler in serviceProvider.GetServices<ILocalEventHandler<TEvent>>())
-        {
-            await handler.HandleEventAsync(eventData);
-        }
-    }
+    public Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class => Task.CompletedTask;
 }
