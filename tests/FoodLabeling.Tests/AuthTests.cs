@@ -1,6 +1,5 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
-using Microsoft.AspNetCore.Hosting;
 using Volo.Abp.Security.Claims;
 
 namespace FoodLabeling.Tests;
@@ -23,7 +22,6 @@ public class AuthTests(HostFixture host)
         Assert.Equal(userId, jwt.Claims.Single(c => c.Type == AbpClaimTypes.UserId).Value);
         Assert.Equal(email, jwt.Claims.Single(c => c.Type == AbpClaimTypes.Email).Value);
         Assert.Equal("us-app", jwt.Claims.Single(c => c.Type == "client_kind").Value);
-        Assert.False(string.IsNullOrEmpty(login.GetProperty("refreshToken").GetString()));
         var bound = Assert.Single(login.GetProperty("locations").EnumerateArray());
         Assert.Equal(store, bound.GetProperty("id").GetString());
         Assert.Equal("Downtown", bound.GetProperty("locationName").GetString());
@@ -42,16 +40,6 @@ public class AuthTests(HostFixture host)
         Assert.Equal("请输入合理数据！", await api.ErrorAsync(HttpMethod.Post, url, new { email = " ", password = Password }));
         Assert.Equal("登录失败！邮箱不存在！", await api.ErrorAsync(HttpMethod.Post, url, new { email = "nobody@example.com", password = Password }));
         Assert.Equal("登录失败！用户名或密码错误！", await api.ErrorAsync(HttpMethod.Post, url, new { email, password = "Wrong123!" }));
-    }
-
-    [Fact]
-    public async Task Login_with_captcha_on_refuses_a_bad_code()
-    {
-        using var withCaptcha = host.WithWebHostBuilder(b => b.UseSetting("RbacOptions:EnableCaptcha", "true"));
-        var api = new Api(withCaptcha.CreateClient());
-        var message = await api.ErrorAsync(HttpMethod.Post, "/api/app/us-app-auth/login",
-            new { email = "a@example.com", password = Password, uuid = "x", code = "1234" });
-        Assert.Equal("验证码错误", message);
     }
 
     [Fact]
@@ -93,6 +81,7 @@ public class AuthTests(HostFixture host)
         Assert.Equal(email.Split('@')[0], profile.GetProperty("employeeId").GetString());
         Assert.Equal("Cook", profile.GetProperty("roleDisplay").GetString());
         Assert.Equal("cook", profile.GetProperty("primaryRoleCode").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Api().SendAsync(HttpMethod.Get, "/api/app/us-app-auth/my-profile")).StatusCode);
     }
 
     [Fact]

@@ -27,8 +27,8 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         return new Api(client);
     }
 
-    /// <summary>Runs SQL on the test database, as the printer side would write it.</summary>
-    public void Sql(string sql, params (string Name, object? Value)[] args)
+    /// <summary>Runs SQL on the test database, as the printer side would write it; returns the rows it reads, columns joined by '|'.</summary>
+    public List<string> Sql(string sql, params (string Name, object? Value)[] args)
     {
         using var connection = new SqliteConnection($"Data Source={DbPath}");
         connection.Open();
@@ -39,7 +39,14 @@ public sealed class HostFixture : WebApplicationFactory<Program>
             command.Parameters.AddWithValue(name, value ?? DBNull.Value);
         }
 
-        command.ExecuteNonQuery();
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+        {
+            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "<null>" : reader.GetValue(i).ToString())));
+        }
+
+        return rows;
     }
 }
 

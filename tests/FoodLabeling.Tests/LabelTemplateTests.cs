@@ -1,6 +1,4 @@
-using System.Text;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace FoodLabeling.Tests;
 
@@ -175,25 +173,8 @@ public class LabelTemplateTests(HostFixture host)
         .Select(t => Scalar($"SELECT COUNT(*) FROM fl_label_template_{t} WHERE TemplateId = @c", templateId)));
 
     /// <summary>Every column of the template row and of its child rows, as text.</summary>
-    private string Snapshot(string templateId) => Rows("SELECT * FROM fl_label_template WHERE Id = @c", templateId)
-        + string.Concat(new[] { "element", "location", "product_default" }.Select(t => Rows($"SELECT * FROM fl_label_template_{t} WHERE TemplateId = @c ORDER BY Id", templateId)));
+    private string Snapshot(string templateId) => string.Join("\n", host.Sql("SELECT * FROM fl_label_template WHERE Id = @c", ("@c", templateId))
+        .Concat(new[] { "element", "location", "product_default" }.SelectMany(t => host.Sql($"SELECT * FROM fl_label_template_{t} WHERE TemplateId = @c ORDER BY Id", ("@c", templateId)))));
 
-    private string Scalar(string sql, string? value = null) => Rows(sql, value).TrimEnd('\n');
-
-    private string Rows(string sql, string? value)
-    {
-        using var connection = new SqliteConnection($"Data Source={host.DbPath}");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("@c", (object?)value ?? DBNull.Value);
-        using var reader = command.ExecuteReader();
-        var text = new StringBuilder();
-        while (reader.Read())
-        {
-            text.AppendJoin("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)).Append('\n');
-        }
-
-        return text.ToString();
-    }
+    private string Scalar(string sql, string? value = null) => string.Join("\n", host.Sql(sql, ("@c", value)));
 }

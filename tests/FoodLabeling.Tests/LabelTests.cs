@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace FoodLabeling.Tests;
 
@@ -34,8 +33,8 @@ public class LabelTests(HostFixture host)
         await api.DeleteAsync($"{L}/{code}");
         await api.DeleteAsync($"{L}/{code}");
         Assert.Equal("标签不存在", await api.ErrorAsync(HttpMethod.Get, $"{L}/{code}"));
-        Assert.Equal(0, Count("SELECT COUNT(*) FROM fl_label_product p JOIN fl_label l ON l.Id = p.LabelId WHERE l.LabelCode = @c", code));
-        Assert.Equal(1, Count("SELECT COUNT(*) FROM fl_label WHERE LabelCode = @c AND IsDeleted = 1", code));
+        Assert.Equal(new[] { "0" }, host.Sql("SELECT COUNT(*) FROM fl_label_product p JOIN fl_label l ON l.Id = p.LabelId WHERE l.LabelCode = @c", ("@c", code)));
+        Assert.Equal(new[] { "1" }, host.Sql("SELECT COUNT(*) FROM fl_label WHERE LabelCode = @c AND IsDeleted = 1", ("@c", code)));
         Assert.DoesNotContain(code, ListIds(await api.GetAsync($"{L}?productId={r.Bread}")));
         Assert.Equal(code, await Id(api, L, Label(r, code, "Again", [r.Milk])));
     }
@@ -155,7 +154,7 @@ public class LabelTests(HostFixture host)
 
         var updated = await api.PutAsync($"{Cat}/{id}", new { categoryCode = tag + "a", categoryName = tag + " A", availabilityType = "ALL", orderNum = 2 });
         Assert.Empty(Strings(updated.GetProperty("locationIds")));
-        Assert.Equal(0, Count("SELECT COUNT(*) FROM fl_label_category_location WHERE CategoryId = @c", id));
+        Assert.Equal(new[] { "0" }, host.Sql("SELECT COUNT(*) FROM fl_label_category_location WHERE CategoryId = @c", ("@c", id)));
 
         await api.DeleteAsync($"{Cat}/{second}");
         Assert.Equal("标签分类不存在", await api.ErrorAsync(HttpMethod.Get, $"{Cat}/{second}"));
@@ -319,14 +318,4 @@ public class LabelTests(HostFixture host)
     private static List<string?> Strings(JsonElement array) => array.EnumerateArray().Select(x => x.GetString()).ToList();
 
     private static List<string?> ListIds(JsonElement page) => page.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("id").GetString()).ToList();
-
-    private long Count(string sql, string value)
-    {
-        using var connection = new SqliteConnection($"Data Source={host.DbPath}");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("@c", value);
-        return (long)command.ExecuteScalar()!;
-    }
 }

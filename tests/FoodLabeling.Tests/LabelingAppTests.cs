@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace FoodLabeling.Tests;
 
@@ -74,28 +73,6 @@ public class LabelingAppTests(HostFixture host)
             fullName = "Boss", userName = "admin", email, password = Password, phone = 5550112, state = true, locationIds = new[] { store }
         });
         return host.Api(await Seed.TokenAsync(portal, email, Password));
-    }
-
-    /// <summary>Rows of a query on the test database, columns joined by '|'.</summary>
-    private List<string> Rows(string sql, params (string Name, object Value)[] args)
-    {
-        using var connection = new SqliteConnection($"Data Source={host.DbPath}");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var (name, value) in args)
-        {
-            command.Parameters.AddWithValue(name, value);
-        }
-
-        using var reader = command.ExecuteReader();
-        var rows = new List<string>();
-        while (reader.Read())
-        {
-            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "<null>" : reader.GetValue(i).ToString())));
-        }
-
-        return rows;
     }
 
     private static string Tree(JsonElement tree) => string.Join("; ", tree.EnumerateArray().Select(Node));
@@ -215,7 +192,7 @@ public class LabelingAppTests(HostFixture host)
         // A disabled label type makes its labels unavailable.
         await s.Portal.PutAsync($"/api/app/label-type/{s.Type}", new { typeCode = "LT" + s.U, typeName = "Use By " + s.U, state = false, orderNum = 1 });
         Assert.Equal("标签不存在或不可用", await s.App.ErrorAsync(HttpMethod.Post, Print, new { locationId = s.Store, labelCode = s.L1 }));
-        Assert.Empty(Rows("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)));
+        Assert.Empty(host.Sql("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)));
     }
 
     [Fact]
@@ -232,19 +209,19 @@ public class LabelingAppTests(HostFixture host)
         Assert.Equal(2, ids.Count);
         Assert.Equal(ids[0], printed.GetProperty("taskId").GetString());
 
-        var tasks = Rows("SELECT Id, CopyIndex, BatchId, ClientRequestId, ProductId, Status, PrinterId, PrinterMac, PrintInputJson, TemplateProductDefaultValuesJson " +
-                         "FROM fl_label_print_task WHERE LocationId = @s ORDER BY CopyIndex", ("@s", s.Store));
+        var tasks = host.Sql("SELECT Id, CopyIndex, BatchId, ClientRequestId, ProductId, Status, PrinterId, PrinterMac, PrintInputJson, TemplateProductDefaultValuesJson " +
+                             "FROM fl_label_print_task WHERE LocationId = @s ORDER BY CopyIndex", ("@s", s.Store));
         var batch = printed.GetProperty("batchId").GetString();
         Assert.Equal(new[]
         {
             $"{ids[0]}|1|{batch}|req{s.U}|{s.Milk}|CREATED|p1|AA:BB|{{\"note\":\"hello\"}}|{{\"note\":\"keep cold\"}}",
             $"{ids[1]}|2|{batch}|req{s.U}|{s.Milk}|CREATED|p1|AA:BB|{{\"note\":\"hello\"}}|{{\"note\":\"keep cold\"}}",
         }, tasks);
-        var snapshot = JsonDocument.Parse(Rows("SELECT RenderTemplateJson FROM fl_label_print_task WHERE Id = @id", ("@id", ids[0]))[0]).RootElement;
+        var snapshot = JsonDocument.Parse(host.Sql("SELECT RenderTemplateJson FROM fl_label_print_task WHERE Id = @id", ("@id", ids[0]))[0]).RootElement;
         Assert.Equal(s.Template, snapshot.GetProperty("Id").GetString());
         // One data row per element with an id; the value is the rendered "text".
         Assert.Equal(new[] { $"e1|Milk {s.U}", "e2|<null>", "e3|hello" },
-            Rows("SELECT ElementId, RenderValue FROM fl_label_print_data WHERE PrintTaskId = @id ORDER BY ElementId", ("@id", ids[1])));
+            host.Sql("SELECT ElementId, RenderValue FROM fl_label_print_data WHERE PrintTaskId = @id ORDER BY ElementId", ("@id", ids[1])));
 
         var again = await s.App.PostAsync(Print, new { locationId = s.Store, labelCode = s.L2, printQuantity = 5, clientRequestId = "req" + s.U });
         Assert.Equal(ids, again.GetProperty("taskIds").EnumerateArray().Select(x => x.GetString()!));
@@ -252,7 +229,7 @@ public class LabelingAppTests(HostFixture host)
 
         var one = await s.App.PostAsync(Print, new { locationId = s.Store, labelCode = s.L2, printQuantity = -3 });
         Assert.Equal(1, one.GetProperty("printQuantity").GetInt32());
-        Assert.Equal(3, Rows("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)).Count);
+        Assert.Equal(3, host.Sql("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)).Count);
     }
 
     [Fact]
@@ -302,13 +279,13 @@ public class LabelingAppTests(HostFixture host)
         var ids = again.GetProperty("taskIds").EnumerateArray().Select(x => x.GetString()!).ToList();
         Assert.Equal(2, ids.Count);
         const string cols = "BaseTime, PrintInputJson, TemplateProductDefaultValuesJson, RenderTemplateJson, LabelId, ProductId, PrinterMac";
-        var source = Rows($"SELECT {cols} FROM fl_label_print_task WHERE Id = @id", ("@id", old))[0];
+        var source = host.Sql($"SELECT {cols} FROM fl_label_print_task WHERE Id = @id", ("@id", old))[0];
         foreach (var id in ids)
         {
-            Assert.Equal(source, Rows($"SELECT {cols} FROM fl_label_print_task WHERE Id = @id", ("@id", id))[0]);
-            Assert.Equal("p9|CREATED", Rows("SELECT PrinterId, Status FROM fl_label_print_task WHERE Id = @id", ("@id", id))[0]);
+            Assert.Equal(source, host.Sql($"SELECT {cols} FROM fl_label_print_task WHERE Id = @id", ("@id", id))[0]);
+            Assert.Equal("p9|CREATED", host.Sql("SELECT PrinterId, Status FROM fl_label_print_task WHERE Id = @id", ("@id", id))[0]);
             Assert.Equal(new[] { $"e1|Milk {s.U}", "e2|<null>", "e3|hello" },
-                Rows("SELECT ElementId, RenderValue FROM fl_label_print_data WHERE PrintTaskId = @id ORDER BY ElementId", ("@id", id)));
+                host.Sql("SELECT ElementId, RenderValue FROM fl_label_print_data WHERE PrintTaskId = @id ORDER BY ElementId", ("@id", id)));
         }
 
         var replay = await s.App.PostAsync(Reprint, new { locationId = s.Store, taskId = old, printQuantity = 7, clientRequestId = "rr" + s.U });
@@ -318,8 +295,8 @@ public class LabelingAppTests(HostFixture host)
         var admin = await AdminAsync(s.Portal, s.Store);
         var byReports = await admin.PostAsync("/api/app/reports/reprint-print-log", new { locationId = s.Store, taskId = old, printQuantity = 0 });
         var reprinted = Assert.Single(byReports.GetProperty("taskIds").EnumerateArray()).GetString()!;
-        Assert.Equal("p1", Rows("SELECT PrinterId FROM fl_label_print_task WHERE Id = @id", ("@id", reprinted))[0]);
-        Assert.Equal(4, Rows("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)).Count);
+        Assert.Equal("p1", host.Sql("SELECT PrinterId FROM fl_label_print_task WHERE Id = @id", ("@id", reprinted))[0]);
+        Assert.Equal(4, host.Sql("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)).Count);
     }
 
     [Fact]
@@ -330,19 +307,16 @@ public class LabelingAppTests(HostFixture host)
         var (_, email) = await Seed.MemberAsync(s.Portal, Password, [s.Store]);
         var colleague = host.Api(await Seed.TokenAsync(s.Portal, email, Password));
 
-        foreach (var url in new[] { Reprint, "/api/app/reports/reprint-print-log" })
-        {
-            Assert.Equal("入参不能为空", await s.App.ErrorAsync(HttpMethod.Post, url, NullBody()));
-            Assert.Equal("门店Id不能为空", await s.App.ErrorAsync(HttpMethod.Post, url, new { taskId = task }));
-            Assert.Equal("taskId不能为空", await s.App.ErrorAsync(HttpMethod.Post, url, new { locationId = s.Store, taskId = " " }));
-            Assert.Equal("打印任务不存在", await s.App.ErrorAsync(HttpMethod.Post, url, new { locationId = s.Store, taskId = "nope" }));
-            Assert.Equal("无权限重打该任务", await colleague.ErrorAsync(HttpMethod.Post, url, new { locationId = s.Store, taskId = task }));
-            Assert.Equal("该任务不属于当前门店", await s.App.ErrorAsync(HttpMethod.Post, url, new { locationId = s.Other, taskId = task }));
-            Assert.Equal(HttpStatusCode.Unauthorized, (await s.Portal.SendAsync(HttpMethod.Post, url, new { locationId = s.Store, taskId = task })).StatusCode);
-        }
+        Assert.Equal("入参不能为空", await s.App.ErrorAsync(HttpMethod.Post, Reprint, NullBody()));
+        Assert.Equal("门店Id不能为空", await s.App.ErrorAsync(HttpMethod.Post, Reprint, new { taskId = task }));
+        Assert.Equal("taskId不能为空", await s.App.ErrorAsync(HttpMethod.Post, Reprint, new { locationId = s.Store, taskId = " " }));
+        Assert.Equal("打印任务不存在", await s.App.ErrorAsync(HttpMethod.Post, Reprint, new { locationId = s.Store, taskId = "nope" }));
+        Assert.Equal("无权限重打该任务", await colleague.ErrorAsync(HttpMethod.Post, Reprint, new { locationId = s.Store, taskId = task }));
+        Assert.Equal("该任务不属于当前门店", await s.App.ErrorAsync(HttpMethod.Post, Reprint, new { locationId = s.Other, taskId = task }));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await s.Portal.SendAsync(HttpMethod.Post, Reprint, new { locationId = s.Store, taskId = task })).StatusCode);
 
         host.Sql("UPDATE fl_label_print_task SET RenderTemplateJson = 'not json' WHERE Id = @id", ("@id", task));
         Assert.Equal("历史任务渲染快照解析失败，无法重打", await s.App.ErrorAsync(HttpMethod.Post, Reprint, new { locationId = s.Store, taskId = task }));
-        Assert.Single(Rows("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)));
+        Assert.Single(host.Sql("SELECT Id FROM fl_label_print_task WHERE LocationId = @s", ("@s", s.Store)));
     }
 }

@@ -2,12 +2,12 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
-using PdfSharp.Pdf.IO;
 
 namespace FoodLabeling.Tests;
 
@@ -280,17 +280,20 @@ public class LocationTests(HostFixture host)
     {
         var api = host.Api();
         var partner = Partner("Pdf Partner");
-        foreach (var n in Enumerable.Range(1, 60))
+        foreach (var n in Enumerable.Range(1, 12))
             await api.PostAsync("/api/app/group", new { groupName = $"Region {n}", partnerId = partner, state = n % 2 == 0 });
 
         var response = await api.SendAsync(HttpMethod.Post, "/api/app/group/export-pdf", new { partnerId = partner, sorting = "GroupName asc" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
         Assert.Matches(@"^regions_\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}\.pdf$", response.Content.Headers.ContentDisposition?.FileName);
-        var pdf = await response.Content.ReadAsByteArrayAsync();
-        Assert.True(PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).PageCount >= 2);
+        // Rows sorted by name as text; the creation time is the server's, so it is compared as its form.
+        static string Text(byte[] pdf) => Regex.Replace(PdfText.Text(pdf), @" \d{4}-\d\d-\d\d \d\d:\d\d", " (created)");
+        var rows = Enumerable.Range(1, 12).OrderBy(n => $"Region {n}", StringComparer.Ordinal)
+            .Select(n => $"Region {n} Pdf Partner {(n % 2 == 0 ? "active" : "inactive")} (created)");
+        Assert.Equal("Regions Region Name Parent company Status Created " + string.Join(" ", rows), Text(await response.Content.ReadAsByteArrayAsync()));
         var single = await api.SendAsync(HttpMethod.Post, "/api/app/group/export-pdf", new { partnerId = partner, keyword = "Region 7", state = false });
-        Assert.Equal(1, PdfReader.Open(new MemoryStream(await single.Content.ReadAsByteArrayAsync()), PdfDocumentOpenMode.Import).PageCount);
+        Assert.Equal("Regions Region Name Parent company Status Created Region 7 Pdf Partner inactive (created)", Text(await single.Content.ReadAsByteArrayAsync()));
 
         var many = Guid.NewGuid().ToString();
         host.Sql("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 5001) " +
