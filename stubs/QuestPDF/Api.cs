@@ -149,7 +149,10 @@ namespace QuestPDF.Fluent
 
         public static IContainer BorderColor(this IContainer c, string color)
         {
-            if (S(c).Owner is BorderNode border) border.Color = color;
+            if (S(c).Owner is BorderNode border)
+            {
+                border.Color = color;
+            }
             return c;
         }
 

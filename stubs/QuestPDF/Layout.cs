@@ -43,7 +43,10 @@ internal sealed class Slot : IContainer
 
     public T Set<T>(T node) where T : Node
     {
-        if (Child != null) throw new InvalidOperationException("This container already has content.");
+        if (Child != null)
+        {
+            throw new InvalidOperationException("This container already has content.");
+        }
         Child = node;
         return node;
     }
@@ -101,7 +104,10 @@ internal sealed class BorderNode(float width) : Wrapper
             Draw = (g, r) =>
             {
                 last.Draw(g, r);
-                if (width > 0) g.DrawLine(new XPen(Ctx.ParseColor(Color), width), r.Left, r.Bottom - width / 2, r.Right, r.Bottom - width / 2);
+                if (width > 0)
+                {
+                    g.DrawLine(new XPen(Ctx.ParseColor(Color), width), r.Left, r.Bottom - width / 2, r.Right, r.Bottom - width / 2);
+                }
             }
         };
         return inner;
@@ -123,7 +129,10 @@ internal sealed class ColumnNode : Node
         var result = new List<Slice>();
         foreach (var item in Items)
         {
-            if (result.Count > 0 && Spacing > 0) result.Add(new Slice(Spacing, (_, _) => { }, Gap: true));
+            if (result.Count > 0 && Spacing > 0)
+            {
+                result.Add(new Slice(Spacing, (_, _) => { }, Gap: true));
+            }
             result.AddRange(item.Layout(ctx, width, style));
         }
         return result;
@@ -195,8 +204,14 @@ internal sealed partial class TextNode(string text) : Node
                     lines.Add(cur.ToString().TrimEnd());
                     cur.Clear();
                 }
-                if (ctx.Width(token.TrimEnd(), style) > width) BreakWord(ctx, style, width, token, cur, lines);
-                else cur.Append(token);
+                if (ctx.Width(token.TrimEnd(), style) > width)
+                {
+                    BreakWord(ctx, style, width, token, cur, lines);
+                }
+                else
+                {
+                    cur.Append(token);
+                }
             }
             lines.Add(cur.ToString().TrimEnd());
         }
@@ -227,8 +242,10 @@ internal sealed class Ctx
     {
         var key = (style.Size, style.Bold, cjk);
         if (!_fonts.TryGetValue(key, out var font))
+        {
             _fonts[key] = font = new XFont(cjk ? FontFiles.CjkFamily : FontFiles.MainFamily, style.Size,
                 style.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode));
+        }
         return font;
     }
 
@@ -252,7 +269,10 @@ internal sealed class Ctx
             current = f;
             sb.Append(rune.ToString());
         }
-        if (sb.Length > 0) runs.Add((sb.ToString(), current!));
+        if (sb.Length > 0)
+        {
+            runs.Add((sb.ToString(), current!));
+        }
         return runs;
     }
 
@@ -281,9 +301,17 @@ internal sealed class FontFiles : IFontResolver
     {
         lock (Gate)
         {
-            if (_installed) return;
+            if (_installed)
+            {
+                return;
+            }
             foreach (var file in new[] { Regular, Bold })
-                if (!File.Exists(file)) throw new FileNotFoundException("PDF font missing; install the Debian package fonts-dejavu-core.", file);
+            {
+                if (!File.Exists(file))
+                {
+                    throw new FileNotFoundException("PDF font missing; install the Debian package fonts-dejavu-core.", file);
+                }
+            }
             GlobalFontSettings.FontResolver = new FontFiles();
             _installed = true;
         }
@@ -327,18 +355,27 @@ internal static class Renderer
             NewPage(probe);
             foreach (var slice in page.ContentSlot.Layout(ctx, width, style))
             {
-                if (slice.Gap && y <= top) continue;
+                if (slice.Gap && y <= top)
+                {
+                    continue;
+                }
                 if (y + slice.Height > bottom + 0.01 && y > top)
                 {
                     NewPage(null);
-                    if (slice.Gap) continue;
+                    if (slice.Gap)
+                    {
+                        continue;
+                    }
                 }
                 slice.Draw(g!, new XRect(margin, y, width, slice.Height));
                 y += slice.Height;
             }
             g?.Dispose();
         }
-        if (pdf.PageCount == 0) pdf.AddPage().Size = PageSize.A4;
+        if (pdf.PageCount == 0)
+        {
+            pdf.AddPage().Size = PageSize.A4;
+        }
         pdf.Save(stream, false);
     }
 }

@@ -29,8 +29,15 @@ public class LocationTests(HostFixture host)
         using var wb = new XLWorkbook();
         var ws = wb.AddWorksheet(sheet);
         for (var r = 0; r < rows.Length; r++)
+        {
             for (var c = 0; c < rows[r].Length; c++)
-                if (!string.IsNullOrEmpty(rows[r][c])) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            {
+                if (!string.IsNullOrEmpty(rows[r][c]))
+                {
+                    ws.Cell(r + 1, c + 1).Value = rows[r][c];
+                }
+            }
+        }
         using var ms = new MemoryStream();
         wb.SaveAs(ms);
         return ms.ToArray();
@@ -281,7 +288,9 @@ public class LocationTests(HostFixture host)
         var api = host.Api();
         var partner = Partner("Pdf Partner");
         foreach (var n in Enumerable.Range(1, 12))
+        {
             await api.PostAsync("/api/app/group", new { groupName = $"Region {n}", partnerId = partner, state = n % 2 == 0 });
+        }
 
         var response = await api.SendAsync(HttpMethod.Post, "/api/app/group/export-pdf", new { partnerId = partner, sorting = "GroupName asc" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);

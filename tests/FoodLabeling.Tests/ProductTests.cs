@@ -198,7 +198,9 @@ public class ProductTests(HostFixture host)
             made.GetProperty("categoryPhotoUrl").GetString(), made.GetProperty("displayText").GetString()));
         Assert.Equal([store], made.GetProperty("locationIds").EnumerateArray().Select(x => x.GetString()));
         foreach (var n in Enumerable.Range(1, 4))
+        {
             await api.PostAsync("/api/app/product-category", new { categoryCode = $"{tag}-{n}", categoryName = $"{tag} {n}", state = n != 2, orderNum = n });
+        }
 
         var page3 = await api.GetAsync($"/api/app/product-category?keyword={tag}&sorting=OrderNum%20asc&skipCount=3&maxResultCount=2");
         Assert.Equal([$"{tag} 4"], Names(page3, "categoryName"));

@@ -34,8 +34,15 @@ internal sealed class QueryCore
         var parts = new List<Expression>();
         void Split(Expression e)
         {
-            if (e is BinaryExpression { NodeType: ExpressionType.AndAlso } and) { Split(and.Left); Split(and.Right); }
-            else parts.Add(e);
+            if (e is BinaryExpression { NodeType: ExpressionType.AndAlso } and)
+            {
+                Split(and.Left);
+                Split(and.Right);
+            }
+            else
+            {
+                parts.Add(e);
+            }
         }
         Split(on.Body);
         var ps = on.Parameters;
@@ -63,14 +70,19 @@ internal sealed class QueryCore
             var tokens = segment.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             var desc = tokens.Length > 1 && tokens[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
             if (tokens.Length > 2 || tokens.Length > 1 && !desc && !tokens[1].Equals("asc", StringComparison.OrdinalIgnoreCase))
+            {
                 throw new ArgumentException($"Invalid sorting: {segment}");
+            }
             var path = tokens[0].Split('.');
             var name = path[^1].Trim('"', '`', '[', ']');
             var alias = path.Length > 1 ? path[^2] : null;
             var candidates = Enumerable.Range(0, _types.Length)
                 .OrderBy(i => alias != null && string.Equals(_aliases[i], alias, StringComparison.OrdinalIgnoreCase) ? 0 : 1);
             var (index, prop) = candidates.Select(i => (i, Property(_types[i], name))).FirstOrDefault(x => x.Item2 != null);
-            if (prop == null) throw new ArgumentException($"No such column: {tokens[0]}");
+            if (prop == null)
+            {
+                throw new ArgumentException($"No such column: {tokens[0]}");
+            }
             _orders.Add((r => r[index] == null ? null : prop.GetValue(r[index]), desc));
         }
     }
@@ -90,11 +102,17 @@ internal sealed class QueryCore
                 foreach (var (_, entity) in right)
                 {
                     var joined = (object?[])[.. row, entity];
-                    if (!match(joined)) continue;
+                    if (!match(joined))
+                    {
+                        continue;
+                    }
                     found = true;
                     yield return joined;
                 }
-                if (!found && left) yield return [.. row, null];
+                if (!found && left)
+                {
+                    yield return [.. row, null];
+                }
             }
         }
     }
@@ -133,10 +151,15 @@ internal sealed class QueryCore
         {
             var ordered = _orders[0].Desc ? rows.OrderByDescending(_orders[0].Key, SqlComparer.Instance) : rows.OrderBy(_orders[0].Key, SqlComparer.Instance);
             foreach (var (key, desc) in _orders.Skip(1))
+            {
                 ordered = desc ? ordered.ThenByDescending(key, SqlComparer.Instance) : ordered.ThenBy(key, SqlComparer.Instance);
+            }
             rows = ordered;
         }
-        if (_distinct) rows = rows.DistinctBy(r => r[0]);
+        if (_distinct)
+        {
+            rows = rows.DistinctBy(r => r[0]);
+        }
         return _take is int take ? rows.Take(take) : rows;
     }
 
@@ -145,7 +168,10 @@ internal sealed class QueryCore
     public List<T> ToPage<T>(int pageIndex, int pageSize, RefAsync<int>? total)
     {
         var all = Rows().ToList();
-        if (total != null) total.Value = all.Count;
+        if (total != null)
+        {
+            total.Value = all.Count;
+        }
         var page = pageSize > 0 ? all.Skip((Math.Max(pageIndex, 1) - 1) * pageSize).Take(pageSize) : all;
         return page.Select(Cast<T>).ToList();
     }
@@ -218,9 +244,14 @@ internal sealed class SqlSemantics(IList<ParameterExpression> parameters, Parame
     protected override Expression VisitMember(MemberExpression node)
     {
         var inner = Visit(node.Expression);
-        if (inner == null) return node;
+        if (inner == null)
+        {
+            return node;
+        }
         if (Nullable.GetUnderlyingType(inner.Type) != null && node.Member.Name == "Value")
+        {
             return Expression.Call(inner, inner.Type.GetMethod("GetValueOrDefault", Type.EmptyTypes)!);
+        }
         return NullSafe(inner, x => node.Update(x));
     }
 
@@ -228,20 +259,29 @@ internal sealed class SqlSemantics(IList<ParameterExpression> parameters, Parame
     {
         if (node.Method.DeclaringType == typeof(SqlFunc) && node.Method.Name == nameof(SqlFunc.AggregateCount))
         {
-            if (counts == null) throw new NotSupportedException("SqlFunc.AggregateCount is only valid in Select.");
+            if (counts == null)
+            {
+                throw new NotSupportedException("SqlFunc.AggregateCount is only valid in Select.");
+            }
             CountArgs.Add(Visit(node.Arguments[0]));
             return Expression.ArrayIndex(counts, Expression.Constant(CountArgs.Count - 1));
         }
         var target = Visit(node.Object);
         var args = Visit(node.Arguments);
-        if (node.Method == StringContains) return Expression.Call(LikeMethod, target!, args[0]);
+        if (node.Method == StringContains)
+        {
+            return Expression.Call(LikeMethod, target!, args[0]);
+        }
         return target == null || node.Type == typeof(void) ? node.Update(target, args) : NullSafe(target, x => node.Update(x, args));
     }
 
     // inner == null ? default : read(inner), for reference-typed inner values other than captured constants.
     private static Expression NullSafe(Expression inner, Func<Expression, Expression> read)
     {
-        if (inner.Type.IsValueType || inner is ConstantExpression) return read(inner);
+        if (inner.Type.IsValueType || inner is ConstantExpression)
+        {
+            return read(inner);
+        }
         var v = Expression.Variable(inner.Type);
         var result = read(v);
         return Expression.Block(result.Type, [v], Expression.Assign(v, inner),
@@ -259,11 +299,22 @@ internal sealed class SqlComparer : IComparer<object?>
 
     public int Compare(object? a, object? b)
     {
-        if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
-        if (a is string sa && b is string sb) return string.CompareOrdinal(sa, sb);
-        if (a.GetType() == b.GetType() && a is IComparable c && a is not Guid) return c.CompareTo(b);
+        if (a == null || b == null)
+        {
+            return a == null ? (b == null ? 0 : -1) : 1;
+        }
+        if (a is string sa && b is string sb)
+        {
+            return string.CompareOrdinal(sa, sb);
+        }
+        if (a.GetType() == b.GetType() && a is IComparable c && a is not Guid)
+        {
+            return c.CompareTo(b);
+        }
         if (a is IConvertible && b is IConvertible && a is not string && b is not string && a is not DateTime && b is not DateTime)
+        {
             return Convert.ToDecimal(a).CompareTo(Convert.ToDecimal(b));
+        }
         return string.CompareOrdinal(SugarValues.ToText(a), SugarValues.ToText(b));
     }
 }

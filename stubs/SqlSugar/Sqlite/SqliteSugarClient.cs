@@ -39,7 +39,10 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
                 sql = Regex.Replace(sql, $@"@{Regex.Escape(p.Name)}\b", items.Count == 0 ? "NULL" : string.Join(", ", names));
                 args.AddRange(names.Zip(items));
             }
-            else args.Add(("@" + p.Name, value));
+            else
+            {
+                args.Add(("@" + p.Name, value));
+            }
         }
         using var cmd = Command(sql, args);
         using var reader = cmd.ExecuteReader();
@@ -56,7 +59,9 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
             }
             var row = (T)Activator.CreateInstance(typeof(T), nonPublic: true)!;
             for (var i = 0; i < props.Count; i++)
+            {
                 props[i]?.SetValue(row, SugarValues.FromDb(reader.GetValue(i), props[i]!.PropertyType));
+            }
             result.Add(row);
         }
         return Task.FromResult(result);
@@ -74,7 +79,10 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
         while (reader.Read())
         {
             var entity = map.Create();
-            foreach (var (index, column) in columns) column!.Set(entity, reader.GetValue(index));
+            foreach (var (index, column) in columns)
+            {
+                column!.Set(entity, reader.GetValue(index));
+            }
             rows.Add((reader.GetInt64(0), entity));
         }
         return rows;
@@ -89,7 +97,10 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
         foreach (var entity in entities)
         {
             var created = map.Columns.FirstOrDefault(c => c.Property.Name == "CreationTime" && c.Property.PropertyType == typeof(DateTime));
-            if (created != null && (DateTime)created.Get(entity!)! == default) created.Property.SetValue(entity, DateTime.Now);
+            if (created != null && (DateTime)created.Get(entity!)! == default)
+            {
+                created.Property.SetValue(entity, DateTime.Now);
+            }
             count += Execute(sql, map.Columns.Select((c, i) => ("@p" + i, c.Get(entity!))));
         }
         return count;
@@ -114,7 +125,10 @@ public sealed class SqliteSugarClient(SugarConnection connection) : ISqlSugarCli
         var cmd = connection.Connection.CreateCommand();
         cmd.Transaction = connection.Transaction;
         cmd.CommandText = sql;
-        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, SugarValues.ToDb(value));
+        foreach (var (name, value) in args)
+        {
+            cmd.Parameters.AddWithValue(name, SugarValues.ToDb(value));
+        }
         return cmd;
     }
 }
@@ -129,8 +143,16 @@ internal sealed class Updateable<T>(SqliteSugarClient client, T? entity) : IUpda
     private readonly List<Func<object?[], bool>> _wheres = [];
     private Expression<Func<T, T>>? _columns;
 
-    public IUpdateable<T> SetColumns(Expression<Func<T, T>> columns) { _columns = columns; return this; }
-    public IUpdateable<T> Where(Expression<Func<T, bool>> expression) { _wheres.Add(QueryCore.Predicate(expression)); return this; }
+    public IUpdateable<T> SetColumns(Expression<Func<T, T>> columns)
+    {
+        _columns = columns;
+        return this;
+    }
+    public IUpdateable<T> Where(Expression<Func<T, bool>> expression)
+    {
+        _wheres.Add(QueryCore.Predicate(expression));
+        return this;
+    }
 
     public Task<int> ExecuteCommandAsync()
     {
@@ -143,8 +165,13 @@ internal sealed class Updateable<T>(SqliteSugarClient client, T? entity) : IUpda
         }
         var rows = client.Load(map).Where(r => _wheres.All(w => w([r.Entity]))).ToList();
         if (entity != null)
+        {
             return Task.FromResult(client.Update(map, map.Columns.Select(c => (c.Name, c.Get(entity))), rows.Select(r => r.RowId)));
-        if (_columns?.Body is not MemberInitExpression init) throw new NotSupportedException("SetColumns needs a member-init body.");
+        }
+        if (_columns?.Body is not MemberInitExpression init)
+        {
+            throw new NotSupportedException("SetColumns needs a member-init body.");
+        }
         var make = _columns.Compile();
         var assigned = init.Bindings.Select(b => map.Find(b.Member.Name)
             ?? throw new InvalidOperationException($"{b.Member.Name} is not a mapped column of {map.Table}.")).ToList();
@@ -161,7 +188,11 @@ internal sealed class Deleteable<T>(SqliteSugarClient client) : IDeleteable<T>
 {
     private readonly List<Func<object?[], bool>> _wheres = [];
 
-    public IDeleteable<T> Where(Expression<Func<T, bool>> expression) { _wheres.Add(QueryCore.Predicate(expression)); return this; }
+    public IDeleteable<T> Where(Expression<Func<T, bool>> expression)
+    {
+        _wheres.Add(QueryCore.Predicate(expression));
+        return this;
+    }
     public IDeleteable<T> WhereIF(bool isWhere, Expression<Func<T, bool>> expression) => isWhere ? Where(expression) : this;
 
     public Task<int> ExecuteCommandAsync()

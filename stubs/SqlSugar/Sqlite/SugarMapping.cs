@@ -30,7 +30,10 @@ internal sealed class EntityMap
             var name = attr?.ColumnName ?? p.Name;
             var ignore = attr?.IsIgnore == true || !SugarValues.IsSimple(p.PropertyType) || p.GetSetMethod(true) == null;
             Info.Add(new EntityColumnInfo { PropertyName = p.Name, DbColumnName = name, IsIgnore = ignore });
-            if (!ignore) Columns.Add(new ColumnMap(p, name, attr?.IsPrimaryKey == true));
+            if (!ignore)
+            {
+                Columns.Add(new ColumnMap(p, name, attr?.IsPrimaryKey == true));
+            }
         }
         Key = Columns.FirstOrDefault(c => c.IsKey);
     }
@@ -92,15 +95,35 @@ internal static class SugarValues
     {
         var t = Nullable.GetUnderlyingType(type) ?? type;
         if (value == null || value is DBNull)
+        {
             return type.IsValueType && t == type ? Activator.CreateInstance(type) : null;
-        if (t.IsInstanceOfType(value)) return value;
+        }
+        if (t.IsInstanceOfType(value))
+        {
+            return value;
+        }
         var inv = CultureInfo.InvariantCulture;
         var text = value as string;
-        if (t == typeof(string)) return Convert.ToString(value, inv);
-        if (t == typeof(Guid)) return Guid.Parse(text ?? value.ToString()!);
-        if (t == typeof(bool)) return text != null && bool.TryParse(text, out var b) ? b : Convert.ToInt64(value, inv) != 0;
-        if (t == typeof(DateTime)) return text != null ? DateTime.Parse(text, inv) : Convert.ToDateTime(value, inv);
-        if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(value, inv));
+        if (t == typeof(string))
+        {
+            return Convert.ToString(value, inv);
+        }
+        if (t == typeof(Guid))
+        {
+            return Guid.Parse(text ?? value.ToString()!);
+        }
+        if (t == typeof(bool))
+        {
+            return text != null && bool.TryParse(text, out var b) ? b : Convert.ToInt64(value, inv) != 0;
+        }
+        if (t == typeof(DateTime))
+        {
+            return text != null ? DateTime.Parse(text, inv) : Convert.ToDateTime(value, inv);
+        }
+        if (t.IsEnum)
+        {
+            return Enum.ToObject(t, Convert.ToInt64(value, inv));
+        }
         return Convert.ChangeType(value, t, inv);
     }
 }
@@ -110,7 +133,17 @@ public static class SugarSchema
     public static void CreateTables(string connectionString, IEnumerable<Assembly> assemblies)
     {
         var tables = assemblies.Distinct()
-            .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>().ToArray(); } })
+            .SelectMany(a =>
+            {
+                try
+                {
+                    return a.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    return e.Types.OfType<Type>().ToArray();
+                }
+            })
             .Where(t => t.IsClass && t.GetCustomAttribute<SugarTableAttribute>() != null)
             .Select(EntityMap.Of)
             .GroupBy(m => m.Table, StringComparer.OrdinalIgnoreCase);

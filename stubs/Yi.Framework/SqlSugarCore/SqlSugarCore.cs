@@ -28,8 +28,12 @@ public class SqlSugarRepository<TEntity>(ISqlSugarDbContext context) : ISqlSugar
     {
         var key = EntityMap.Of(typeof(TEntity)).IdColumn;
         if (key?.Property.PropertyType == typeof(Guid))
+        {
             foreach (var entity in insertObjs.Where(e => (Guid)key.Get(e)! == Guid.Empty))
+            {
                 key.Property.SetValue(entity, Guid.NewGuid());
+            }
+        }
         return await _Db.Insertable(insertObjs).ExecuteCommandAsync() > 0;
     }
 
