@@ -106,15 +106,6 @@ public static class LocationBatchExcelHelper
         var processed = 0;
         for (var r = 2; r <= lastRow; r++)
         {
-            // The limit counts non-blank rows only, so blank spacer rows never use up the quota.
-            // The first row over the limit gets one error and everything after it is skipped.
-            if (processed >= maxRows)
-            {
-                parseErrors.Add(new LocationBatchImportErrorDto
-                { RowNumber = r, Message = $"已超过单次导入上限 {maxRows} 行，后续行已忽略" });
-                break;
-            }
-
             var code = GetCellByField(colMap, ws, r, "locationcode");
             // A row is skipped silently only when the code is blank and every mapped column is
             // blank; a row with a name but no code still reaches validation and reports that
@@ -122,6 +113,15 @@ public static class LocationBatchExcelHelper
             if (string.IsNullOrWhiteSpace(code) && IsRowEmpty(colMap, ws, r))
             {
                 continue;
+            }
+
+            // The limit counts non-blank rows only, so blank spacer rows never use up the quota.
+            // The first row over the limit gets one error and everything after it is skipped.
+            if (processed >= maxRows)
+            {
+                parseErrors.Add(new LocationBatchImportErrorDto
+                { RowNumber = r, Message = $"已超过单次导入上限 {maxRows} 行，后续行已忽略" });
+                break;
             }
 
             processed++;
@@ -285,12 +285,12 @@ public static class LocationBatchExcelHelper
         }
 
         // Latitude and longitude are optional: blank stays null, and only non-blank text that
-        // fails to parse is an error. NumberStyles.Any also allows currency symbols and thousands
-        // separators, so "1,234.5" parses.
+        // fails to parse is an error. NumberStyles.Float allows no thousands separator, so a comma
+        // such as "30,5" is an error rather than 305.
         decimal? lat = null;
         if (!string.IsNullOrWhiteSpace(latRaw))
         {
-            if (!decimal.TryParse(latRaw, NumberStyles.Any, CultureInfo.InvariantCulture, out var la))
+            if (!decimal.TryParse(latRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out var la))
             {
                 errors.Add("Latitude 格式不正确");
             }
@@ -303,7 +303,7 @@ public static class LocationBatchExcelHelper
         decimal? lng = null;
         if (!string.IsNullOrWhiteSpace(lngRaw))
         {
-            if (!decimal.TryParse(lngRaw, NumberStyles.Any, CultureInfo.InvariantCulture, out var lo))
+            if (!decimal.TryParse(lngRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out var lo))
             {
                 errors.Add("Longitude 格式不正确");
             }

@@ -86,13 +86,6 @@ public static class ProductBatchExcelHelper
         var processed = 0;
         for (var r = 2; r <= lastRow; r++)
         {
-            if (processed >= maxRows)
-            {
-                parseErrors.Add(new ProductBatchImportErrorDto
-                { RowNumber = r, Message = $"已超过单次导入上限 {maxRows} 行，后续行已忽略" });
-                break;
-            }
-
             var product = GetCellText(colMap, ws, r, "product");
             var category = GetCellText(colMap, ws, r, "productcategory");
             var locationCell = colMap.ContainsKey("location") ? GetCellText(colMap, ws, r, "location") : string.Empty;
@@ -102,6 +95,13 @@ public static class ProductBatchExcelHelper
             if (string.IsNullOrWhiteSpace(product) && string.IsNullOrWhiteSpace(category) && IsRowEmpty(colMap, ws, r))
             {
                 continue;
+            }
+
+            if (processed >= maxRows)
+            {
+                parseErrors.Add(new ProductBatchImportErrorDto
+                { RowNumber = r, Message = $"已超过单次导入上限 {maxRows} 行，后续行已忽略" });
+                break;
             }
 
             processed++;
@@ -209,7 +209,7 @@ public static class ProductBatchExcelHelper
         return GetCellRaw(ws, row, col).Trim();
     }
 
-    /// <summary>读取单元格文本；文本为空时数字单元格回退为格式化文本。</summary>
+    /// <summary>读取单元格文本；数字单元格取格式化文本。</summary>
     private static string GetCellRaw(IXLWorksheet ws, int row, int col)
     {
         var c = ws.Cell(row, col);
@@ -220,17 +220,17 @@ public static class ProductBatchExcelHelper
             return string.Empty;
         }
 
+        // Numbers use their displayed format, so a code such as 00123 formatted with leading zeros
+        // keeps them.
+        if (c.Value.IsNumber)
+        {
+            return c.GetFormattedString().Trim();
+        }
+
         var s = c.GetString().Trim();
         if (!string.IsNullOrEmpty(s))
         {
             return s;
-        }
-
-        // Fallback when GetString gives blank text: numbers use their displayed format, so a code
-        // such as 00123 formatted with leading zeros keeps them.
-        if (c.Value.IsNumber)
-        {
-            return c.GetFormattedString().Trim();
         }
 
         return c.Value.ToString()?.Trim() ?? string.Empty;

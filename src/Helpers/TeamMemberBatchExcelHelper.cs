@@ -70,6 +70,15 @@ public static class TeamMemberBatchExcelHelper
         // limit. The error for going over it is reported once, at the first row past the limit.
         for (var r = 2; r <= lastRow; r++)
         {
+            var fn = GetCellByField(colMap, ws, r, "fullname");
+            var em = GetCellByField(colMap, ws, r, "email");
+            // A row is skipped only when every mapped column is blank, not just Name and Email.
+            if (string.IsNullOrWhiteSpace(fn) && string.IsNullOrWhiteSpace(em) &&
+                IsRowEmpty(colMap, ws, r))
+            {
+                continue;
+            }
+
             if (dataRows >= maxRows)
             {
                 parseErrors.Add(new TeamMemberBatchImportErrorDto
@@ -78,15 +87,6 @@ public static class TeamMemberBatchExcelHelper
                     Message = $"已超过单次导入上限 {maxRows} 行，后续行已忽略"
                 });
                 break;
-            }
-
-            var fn = GetCellByField(colMap, ws, r, "fullname");
-            var em = GetCellByField(colMap, ws, r, "email");
-            // A row is skipped only when every mapped column is blank, not just Name and Email.
-            if (string.IsNullOrWhiteSpace(fn) && string.IsNullOrWhiteSpace(em) &&
-                IsRowEmpty(colMap, ws, r))
-            {
-                continue;
             }
 
             dataRows++;

@@ -14,7 +14,7 @@ public class FoodLabelingBatchImportOptions
     public string ProductTemplateFileName { get; set; } = "Product-Manager-批量导入模板.xlsx";
 
     /// <summary>批量导入新建员工时默认写入的密码</summary>
-    public string TeamMemberImportDefaultPassword { get; set; } = "ChangeMe123!";
+    public string TeamMemberImportDefaultPassword { get; set; } = string.Empty;
 
     public int MaxImportRows { get; set; } = 5000;
     /// <summary>

@@ -122,12 +122,14 @@ public class LabelAppService : ApplicationService, ILabelAppService
         }
 
         // 第二步：仅查询本页涉及的数据
-        var pageBase = await _dbContext.SqlSugarClient
-            .Queryable<FlLabelDbEntity, FlLabelCategoryDbEntity, FlLabelTypeDbEntity, FlLabelTemplateDbEntity>(
-                (l, c, t, tpl) => l.LabelCategoryId == c.Id && l.LabelTypeId == t.Id && l.TemplateId == tpl.Id)
+        // Left joins keep every counted label on its page; a missing or soft-deleted category,
+        // type or template leaves its name empty.
+        var pageBase = await _dbContext.SqlSugarClient.Queryable<FlLabelDbEntity>()
+            .LeftJoin<FlLabelCategoryDbEntity>((l, c) => l.LabelCategoryId == c.Id && !c.IsDeleted)
+            .LeftJoin<FlLabelTypeDbEntity>((l, c, t) => l.LabelTypeId == t.Id && !t.IsDeleted)
+            .LeftJoin<FlLabelTemplateDbEntity>((l, c, t, tpl) => l.TemplateId == tpl.Id && !tpl.IsDeleted)
             .Where((l, c, t, tpl) => pageLabelIds.Contains(l.Id))
-            .Where((l, c, t, tpl) =>
-                !l.IsDeleted && !c.IsDeleted && !t.IsDeleted && !tpl.IsDeleted)
+            .Where((l, c, t, tpl) => !l.IsDeleted)
             .Select((l, c, t, tpl) => new
             {
                 l.Id,

@@ -38,15 +38,14 @@ namespace FoodLabeling.Application.Services
             if (input.MaxResultCount <= 0)
             {
                 // When MaxResultCount is zero or less, the page size passed is the full filtered
-                // row count, so the first page holds every match; this relies on
-                // PageIndexFromSkipCount giving 1 for a zero skip.
+                // row count, so the first page, whatever the skip count, holds every match.
                 entities = await _dbContext.SqlSugarClient.Queryable<FlLabelTypeDbEntity>()
                     .Where(x => !x.IsDeleted)
                     .WhereIF(!string.IsNullOrWhiteSpace(keyword), x =>
                         x.TypeCode.Contains(keyword) || x.TypeName.Contains(keyword))
                     .OrderBy(x => x.OrderNum)
                     .OrderBy(x => x.Id)
-                    .ToPageListAsync(pageIndex, _dbContext.SqlSugarClient.Queryable<FlLabelTypeDbEntity>()
+                    .ToPageListAsync(1, _dbContext.SqlSugarClient.Queryable<FlLabelTypeDbEntity>()
                         .Where(x => !x.IsDeleted)
                         .WhereIF(!string.IsNullOrWhiteSpace(keyword), x =>
                             x.TypeCode.Contains(keyword) || x.TypeName.Contains(keyword))

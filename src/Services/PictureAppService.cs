@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using FoodLabeling.Application.Contracts.Dtos.Picture;
 using FoodLabeling.Application.Contracts.IServices;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Hosting;
 using Volo.Abp;
@@ -15,6 +16,7 @@ namespace FoodLabeling.Application.Services
     /// <summary>
     /// 图片上传服务。
     /// </summary>
+    [Authorize]
     public class PictureAppService : ApplicationService, IPictureAppService
     {
         private const long MaxSizeBytes = 5 * 1024 * 1024;

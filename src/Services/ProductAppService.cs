@@ -305,13 +305,13 @@ public class ProductAppService : ApplicationService, IProductAppService
         entity.ProductImageUrl = input.ProductImageUrl?.Trim();
         entity.State = input.State;
 
-        await _dbContext.SqlSugarClient.Updateable(entity).ExecuteCommandAsync();
-
         if (input.LocationIds != null)
         {
             var normalizedLocationIds = await NormalizeAndValidateLocationIdsAsync(input.LocationIds);
             await ReplaceProductLocationLinksAsync(productId, normalizedLocationIds);
         }
+
+        await _dbContext.SqlSugarClient.Updateable(entity).ExecuteCommandAsync();
 
         return await GetAsync(id);
     }

@@ -402,7 +402,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
         }
 
         var currentUserIdStr = CurrentUser.Id?.ToString();
-        var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
+        var isAdmin = ReportsRoleHelper.IsAdminRole(CurrentUser);
         var keyword = input.Keyword?.Trim();
         var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
             .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
@@ -497,7 +497,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             }
 
             var currentUserIdStr = CurrentUser.Id?.ToString();
-            var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
+            var isAdmin = ReportsRoleHelper.IsAdminRole(CurrentUser);
             var keyword = input.Keyword?.Trim();
             var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
                 .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
@@ -644,7 +644,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             else
             {
                 var currentUserIdStr = CurrentUser.Id?.ToString();
-                var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
+                var isAdmin = ReportsRoleHelper.IsAdminRole(CurrentUser);
                 var keyword = input.Keyword?.Trim();
                 var q = BuildReportTaskCore(locationIds, isAdmin, currentUserIdStr, keyword)
                     .LeftJoin<FlLabelTemplateDbEntity>((t, l, p, lc, pc, loc, tpl) => t.TemplateId == tpl.Id)
@@ -682,7 +682,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
 
             var items = rows.Select(x => MapPrintLogExportRowToListItem(x, userMap)).ToList();
 
-            var workbook = new XLWorkbook();
+            using var workbook = new XLWorkbook();
             var ws = workbook.Worksheets.Add("PrintLog");
             ws.Cell(1, 1).Value = "Print Log aggregate table";
             ws.Cell(2, 1).Value = $"Generated time: {Clock.Now:yyyy-MM-dd HH:mm:ss}";
@@ -747,7 +747,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
         const int topProductsN = 15;
 
         var currentUserIdStr = CurrentUser.Id?.ToString();
-        var isAdmin = currentUserIdStr == "515463a6-6d36-d3b2-2932-3a1d794ee709";
+        var isAdmin = ReportsRoleHelper.IsAdminRole(CurrentUser);
 
         var locationIds = await ResolveFilteredLocationIdsAsync(input.PartnerId, input.GroupId, input.LocationId);
         if (locationIds is not null && locationIds.Count == 0)

@@ -26,6 +26,7 @@ using Yi.Framework.Ddd.Application.Services;
 using Yi.Framework.SqlSugarCore.Abstractions;
 using ISqlSugarDbContext = Yi.Framework.SqlSugarCore.Abstractions.ISqlSugarDbContext;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace FoodLabeling.Application.Services
 {
@@ -49,7 +50,7 @@ namespace FoodLabeling.Application.Services
             RefAsync<int> total = 0;
             var query = await BuildFilteredUserQueryAsync(input);
             var users = await query
-                .OrderByIF(!string.IsNullOrWhiteSpace(input.Sorting), input.Sorting!)
+                .OrderByIF(!string.IsNullOrWhiteSpace(input.Sorting) && IsSafeSorting(input.Sorting), input.Sorting!)
                 .OrderByDescending(u => u.CreationTime)
                 .ToPageListAsync(input.SkipCount, input.MaxResultCount, total);
             var items = await MapUsersToOutputAsync(users, input.LocationId, !string.IsNullOrWhiteSpace(input.LocationId));
@@ -157,6 +158,8 @@ namespace FoodLabeling.Application.Services
                 throw new UserFriendlyException("成员不存在");
             }
 
+            await UpsertUserLocationsAsync(id, input.LocationIds!);
+
             user.Name = input.FullName.Trim();
             user.UserName = input.UserName.Trim();
             user.Email = input.Email?.Trim();
@@ -179,8 +182,6 @@ namespace FoodLabeling.Application.Services
             {
                 await _userManager.GiveUserSetRoleAsync(new List<Guid> { id }, new List<Guid>());
             }
-
-            await UpsertUserLocationsAsync(id, input.LocationIds!);
 
             return await GetAsync(id);
         }
@@ -244,7 +245,7 @@ namespace FoodLabeling.Application.Services
 
             var query = await BuildFilteredUserQueryAsync(input);
             var users = await query
-                .OrderByIF(!string.IsNullOrWhiteSpace(input.Sorting), input.Sorting!)
+                .OrderByIF(!string.IsNullOrWhiteSpace(input.Sorting) && IsSafeSorting(input.Sorting), input.Sorting!)
                 .OrderByDescending(u => u.CreationTime)
                 .ToListAsync();
 
@@ -647,6 +648,17 @@ namespace FoodLabeling.Application.Services
                 }).ToList();
                 await _dbContext.SqlSugarClient.Insertable(newRows).ExecuteCommandAsync();
             }
+        }
+
+        /// <summary>
+        /// Sorting text goes into ORDER BY as raw SQL, so only a comma-separated list of column
+        /// names, each with an optional asc or desc, is used; any other text is ignored.
+        /// </summary>
+        private static bool IsSafeSorting(string sorting)
+        {
+            return Regex.IsMatch(sorting,
+                @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(asc|desc))?\s*(,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(asc|desc))?\s*)*$",
+                RegexOptions.IgnoreCase);
         }
     }
 }

@@ -128,11 +128,11 @@ public class UsAppAuthAppService : ApplicationService, IUsAppAuthAppService
         var user = await FindActiveUserByEmailAsync(input.Email.Trim());
         if (user == null)
         {
-            throw new UserFriendlyException("登录失败！邮箱不存在！");
+            throw new UserFriendlyException("登录失败！用户名或密码错误！");
         }
 
         // The stored hash is the SHA2 of the supplied password with the user's own salt. An
-        // unknown e-mail and a wrong password give different messages.
+        // unknown e-mail and a wrong password give the same message.
         if (user.EncryPassword.Password != MD5Helper.SHA2Encode(input.Password, user.EncryPassword.Salt))
         {
             throw new UserFriendlyException("登录失败！用户名或密码错误！");

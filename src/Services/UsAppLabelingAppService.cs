@@ -573,13 +573,20 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                 TemplateUnit = tpl.Unit,
                 t.PrintInputJson,
                 t.PrintedAt,
-                t.CreationTime
+                t.CreationTime,
+                t.CreatedBy
             })
             .OrderByDescending(x => x.CreationTime)
             .ToPageListAsync(input.PageIndex, input.PageSize, totalCount);
 
-        var currentUser = CurrentUser;
-        var operatorName = currentUser?.UserName ?? string.Empty;
+        // The operator is the task's creator, who differs from the caller when an admin lists
+        // other users' tasks.
+        var creatorIds = list.Select(x => x.CreatedBy).Distinct().ToList();
+        var operatorNames = (await _dbContext.SqlSugarClient.Queryable<UserAggregateRoot>()
+                .Where(u => creatorIds.Contains(u.Id.ToString()))
+                .Select(u => new { u.Id, u.UserName })
+                .ToListAsync())
+            .ToDictionary(u => u.Id.ToString(), u => u.UserName);
         var location = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
             .FirstAsync(x => x.Id == locationGuid);
         var locationName = location?.LocationName ?? string.Empty;
@@ -599,7 +606,7 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                 LabelSizeText = FormatLabelSizeWithUnit(x.TemplateWidth, x.TemplateHeight, x.TemplateUnit),
                 PrintInputJson = x.PrintInputJson,
                 PrintedAt = x.PrintedAt ?? x.CreationTime,
-                OperatorName = operatorName,
+                OperatorName = x.CreatedBy != null && operatorNames.TryGetValue(x.CreatedBy, out var operatorName) ? operatorName : string.Empty,
                 LocationName = locationName,
             };
             return dto;

@@ -38,7 +38,7 @@ public class AuthTests(HostFixture host)
         const string url = "/api/app/us-app-auth/login";
 
         Assert.Equal("请输入合理数据！", await api.ErrorAsync(HttpMethod.Post, url, new { email = " ", password = Password }));
-        Assert.Equal("登录失败！邮箱不存在！", await api.ErrorAsync(HttpMethod.Post, url, new { email = "nobody@example.com", password = Password }));
+        Assert.Equal("登录失败！用户名或密码错误！", await api.ErrorAsync(HttpMethod.Post, url, new { email = "nobody@example.com", password = Password }));
         Assert.Equal("登录失败！用户名或密码错误！", await api.ErrorAsync(HttpMethod.Post, url, new { email, password = "Wrong123!" }));
     }
 

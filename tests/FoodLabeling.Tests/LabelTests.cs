@@ -70,6 +70,10 @@ public class LabelTests(HostFixture host)
         Assert.Equal([c, b], ListIds(await api.GetAsync($"{L}?keyword={r.BreadName.ToUpperInvariant()}")));
         Assert.Equal([b], ListIds(await api.GetAsync(url + "&state=false")));
         Assert.Equal([c, a], ListIds(await api.GetAsync($"{L}?templateCode={r.Template}&labelTypeId={r.Type}&locationId={r.Store}&state=true")));
+
+        var orphan = await Id(api, L, Label(r with { Category = r.Tag + "gone" }, null, "Orphan", [r.Milk]));
+        var lost = await api.GetAsync($"{L}?labelCategoryId={r.Tag}gone");
+        Assert.Equal((1, orphan, ""), (Int(lost, "totalCount"), ListIds(lost).Single(), Text(lost.GetProperty("items")[0], "labelCategoryName")));
     }
 
     [Fact]
@@ -248,9 +252,12 @@ public class LabelTests(HostFixture host)
     [Fact]
     public async Task Category_picture_upload_is_served_at_its_url_and_bad_files_or_folders_are_refused()
     {
-        var api = host.Api();
+        var anonymous = host.Api();
+        var (_, email) = await Seed.MemberAsync(anonymous, "Secret123!", [await Seed.StoreAsync(anonymous)]);
+        var api = host.Api(await Seed.TokenAsync(anonymous, email, "Secret123!"));
         const string url = "/api/app/picture/category/upload";
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.SendAsync(HttpMethod.Post, url, Form(png, "a.png"))).StatusCode);
         var sub = Seed.Unique("cat");
         var uploaded = await api.PostAsync(url, Form(png, "Photo.PNG", $"\\{sub}/2024/"));
         var link = Text(uploaded, "url");

@@ -253,7 +253,9 @@ public class LabelingAppTests(HostFixture host)
         Assert.Equal(s.L1, last.GetProperty("labelCode").GetString());
         Assert.Equal("{\"note\":\"n\"}", last.GetProperty("printInputJson").GetString());
 
-        Assert.Equal(4, (await admin.PostAsync(PrintLog, new { locationId = s.Store, pageIndex = 1, pageSize = 10 })).GetProperty("totalCount").GetInt32());
+        var everyone = (await admin.PostAsync(PrintLog, new { locationId = s.Store, pageIndex = 1, pageSize = 10 })).GetProperty("items");
+        var member = newest.GetProperty("operatorName").GetString();
+        Assert.Equal(["admin", member, member, member], everyone.EnumerateArray().Select(x => x.GetProperty("operatorName").GetString()));
         var filtered = await s.App.PostAsync(PrintLog, new { locationId = s.Store, pageIndex = 1, pageSize = 10, labelCode = s.L1 });
         Assert.Equal(2, filtered.GetProperty("totalCount").GetInt32());
         Assert.Equal(0, (await s.App.PostAsync(PrintLog, new { locationId = s.Store, pageIndex = 1, pageSize = 10, beginTime = DateTime.Now.AddDays(1) })).GetProperty("totalCount").GetInt32());

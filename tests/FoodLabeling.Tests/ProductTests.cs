@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ClosedXML.Excel;
 using Microsoft.AspNetCore.Hosting;
 using static FoodLabeling.Tests.LocationTests;
 
@@ -139,6 +140,14 @@ public class ProductTests(HostFixture host)
         var linked = (await api.GetAsync($"/api/app/product/{one.GetProperty("id").GetString()}")).GetProperty("locationIds").EnumerateArray().Select(x => x.GetString()).Order();
         Assert.Equal(new[] { byName, byGuid, byCode.GetProperty("id").GetString() }.Order(), linked);
 
+        using var zeros = new XLWorkbook();
+        zeros.AddWorksheet("Products").Cell(1, 1).InsertData(new[] { new object[] { "Product", "Product Category", "Product Code" }, [$"{tag} Zero", category, 123] });
+        zeros.Worksheet(1).Cell(2, 3).Style.NumberFormat.Format = "00000";
+        using var book = new MemoryStream();
+        zeros.SaveAs(book);
+        await api.PostAsync("/api/app/product/import-products-batch", Upload(book.ToArray(), "zeros.xlsx"));
+        Assert.Equal("00123", (await api.GetAsync($"/api/app/product?keyword={tag} Zero")).GetProperty("items")[0].GetProperty("productCode").GetString());
+
         async Task<string> SheetError(MultipartFormDataContent upload) =>
             Errors(await api.PostAsync("/api/app/product/import-products-batch", upload))[0];
         Assert.Equal("1:表头为空", await SheetError(Upload("Products", [""], ["x"])));
@@ -155,9 +164,10 @@ public class ProductTests(HostFixture host)
         var (a, b) = (await ProductAsync(api, $"{tag} A"), await ProductAsync(api, $"{tag} B"));
         const string url = "/api/app/product/products-bulk";
 
-        var result = await api.PutAsync(url, new { items = new object?[] { new { id = a, productName = $"{tag} A2", state = false }, null, new { id = "bad" }, new { id = b, productName = "" }, new { id = Guid.NewGuid(), productName = "x" } } });
-        Assert.Equal((1, 2), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
-        Assert.Equal(["4:产品名称不能为空", "5:产品不存在"], Errors(result));
+        var result = await api.PutAsync(url, new { items = new object?[] { new { id = a, productName = $"{tag} A2", state = false }, null, new { id = "bad" }, new { id = b, productName = "" }, new { id = Guid.NewGuid(), productName = "x" },
+            new { id = b, productName = $"{tag} B2", locationIds = new[] { "bad" } } } });
+        Assert.Equal((1, 3), (result.GetProperty("successCount").GetInt32(), result.GetProperty("failCount").GetInt32()));
+        Assert.Equal(["4:产品名称不能为空", "5:产品不存在", "6:门店Id格式不正确"], Errors(result));
         Assert.Equal([$"{tag} B", $"{tag} A2"], Names(await api.GetAsync($"/api/app/product?keyword={tag}")));
 
         Assert.Equal("请至少提交一条编辑数据（items 不能为空）", await api.ErrorAsync(HttpMethod.Put, url, new { items = Array.Empty<object>() }));

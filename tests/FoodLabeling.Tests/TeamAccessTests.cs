@@ -44,7 +44,7 @@ public class TeamAccessTests(HostFixture host)
 
         await api.DeleteAsync($"{Members}/{id}");
         Assert.Equal("成员不存在", await api.ErrorAsync(HttpMethod.Get, $"{Members}/{id}"));
-        Assert.Equal("登录失败！邮箱不存在！", await LoginErrorAsync(api, $"{user}@test.com", "Other123!"));
+        Assert.Equal("登录失败！用户名或密码错误！", await LoginErrorAsync(api, $"{user}@test.com", "Other123!"));
         await api.DeleteAsync($"{Members}/{id}");
     }
 
@@ -68,6 +68,7 @@ public class TeamAccessTests(HostFixture host)
         Assert.Equal([bob, ann], Ids(inB));
         Assert.Equal([b], Stores(inB.GetProperty("items")[1]));
         Assert.Equal([ann, bob, cy], Ids(await List("&sorting=Name")));
+        Assert.Equal([cy, bob, ann], Ids(await List("&sorting=Name%3B")));
 
         var page2 = await api.GetAsync($"{Members}?skipCount=2&maxResultCount=2&keyword={tag}");
         Assert.Equal([ann], Ids(page2));
@@ -204,11 +205,13 @@ public class TeamAccessTests(HostFixture host)
                 null,
                 new { id = two },
                 new { id = Guid.NewGuid(), locationIds = new[] { store } },
-                new { id = Guid.Empty }
+                new { id = Guid.Empty },
+                new { id = two, fullName = "Two Renamed", userName = user + "2", state = true, locationIds = new[] { Guid.NewGuid() } }
             }
         });
-        Assert.Equal("1|2", Props(result, "successCount", "failCount"));
-        Assert.Equal(["3 成员必须至少分配一个门店", "4 成员不存在"], Errors(result));
+        Assert.Equal("1|3", Props(result, "successCount", "failCount"));
+        Assert.Equal(["3 成员必须至少分配一个门店", "4 成员不存在", "6 存在无效门店，请刷新后重试"], Errors(result));
+        Assert.Equal("Two", Props(await api.GetAsync($"{Members}/{two}"), "fullName"));
         var renamed = await api.GetAsync($"{Members}/{one}");
         Assert.Equal($"One Renamed|{role}", Props(renamed, "fullName", "roleId"));
 
