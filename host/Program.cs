@@ -32,7 +32,7 @@ abp.Initialize(app.Services);
 SugarSchema.CreateTables(builder.Configuration.GetConnectionString("Default")!,
     [typeof(FoodLabelingApplicationModule).Assembly, typeof(UserAggregateRoot).Assembly]);
 
-// The reports' administrator: ReportsAppService shows every user's print tasks to this user id.
+// The reports' administrator: ReportsAppService shows every user's print tasks to the user named admin.
 using (var scope = app.Services.CreateScope())
 {
     var users = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<UserAggregateRoot, Guid>>();

@@ -374,7 +374,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
             throw new UserFriendlyException("标签类型Id不能为空");
         }
 
-        // 2) 模板存在性校验
+        // 模板存在性校验
         var template = await _dbContext.SqlSugarClient.Queryable<FlLabelTemplateDbEntity>()
             .FirstAsync(x => !x.IsDeleted && x.TemplateCode == input.TemplateCode!.Trim());
         if (template == null)
@@ -480,7 +480,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
             throw new UserFriendlyException("标签类型Id不能为空");
         }
 
-        // 2) 模板存在性校验
+        // 模板存在性校验
         var template = await _dbContext.SqlSugarClient.Queryable<FlLabelTemplateDbEntity>()
             .FirstAsync(x => !x.IsDeleted && x.TemplateCode == input.TemplateCode.Trim());
         if (template == null)
@@ -617,7 +617,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
 			// another element.
 			var cfg = ParseConfig(el.ConfigJson);
 
-			// 2.1 系统自动值（仅 AUTO_DB 生效）
+			// 系统自动值（仅 AUTO_DB 生效）
 			if (string.Equals(el.ValueSourceType, "AUTO_DB", StringComparison.OrdinalIgnoreCase))
 			{
     			switch (el.ElementType)
@@ -669,7 +669,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
     			}
 			}
 
-			// 2.2 模板默认引导入参覆盖（普通文本/条码/二维码/日期/时间）
+			// 模板默认引导入参覆盖（普通文本/条码/二维码/日期/时间）
 			if (string.Equals(el.ValueSourceType, "PRINT_INPUT", StringComparison.OrdinalIgnoreCase)
     			&& !string.IsNullOrWhiteSpace(el.InputKey)
     			&& printInputJson.TryGetValue(el.InputKey, out var pv))

@@ -13,7 +13,7 @@ using Yi.Framework.SqlSugarCore.Abstractions;
 namespace FoodLabeling.Application.Services;
 
 /// <summary>
-/// 标签分类（MVP：列表/新增/编辑/删除）
+/// 标签分类（列表/新增/编辑/删除）
 /// </summary>
 public class LabelCategoryAppService : ApplicationService, ILabelCategoryAppService
 {

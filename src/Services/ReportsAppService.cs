@@ -50,7 +50,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             .LeftJoin<FlProductDbEntity>((t, l, p) => t.ProductId == p.Id)
             .LeftJoin<FlLabelCategoryDbEntity>((t, l, p, lc) => l.LabelCategoryId == lc.Id)
             .LeftJoin<FlProductCategoryDbEntity>((t, l, p, lc, pc) => p.CategoryId == pc.Id)
-            // P0: only include tasks whose location still exists and is not soft-deleted.
+            // Only include tasks whose location still exists and is not soft-deleted.
             .LeftJoin<LocationAggregateRoot>((t, l, p, lc, pc, loc) =>
                 t.LocationId != null && SqlFunc.ToString(loc.Id) == t.LocationId)
             .Where((t, l, p, lc, pc, loc) => !loc.IsDeleted)
