@@ -246,7 +246,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
         // Worked example: 45 labels with page size 20 give Ceiling(45 / 20.0) = 3 pages.
         var totalPages = pageSize <= 0
             ? 0
-            : (int)System.Math.Ceiling(totalCount / (double)pageSize);
+            : (int)Math.Ceiling(totalCount / (double)pageSize);
 
         return new PagedResultWithPageDto<LabelGetListOutputDto>
         {
@@ -631,8 +631,8 @@ public class LabelAppService : ApplicationService, ILabelAppService
 
             			// A label-level price wins; the print input price is used only when the
             			// label has none.
-            			if (labelInfoDict.TryGetValue("price", out var p1)) priceObj = p1;
-            			if (priceObj == null && printInputJson.TryGetValue("price", out var p2)) priceObj = p2;
+            			if (labelInfoDict.TryGetValue("price", out var labelPrice)) priceObj = labelPrice;
+            			if (priceObj == null && printInputJson.TryGetValue("price", out var inputPrice)) priceObj = inputPrice;
 
             			var priceText = ConvertValueToString(priceObj);
             			if (!string.IsNullOrWhiteSpace(priceText))
@@ -662,8 +662,7 @@ public class LabelAppService : ApplicationService, ILabelAppService
             			break;
 
 					case "TIME":
-    					var tm = baseTime;
-    					SetConfigValue(cfg, "format", tm.ToString("HH:mm"));
+    					SetConfigValue(cfg, "format", baseTime.ToString("HH:mm"));
 						cfg.Remove("inputType");
 						break;
     			}

@@ -154,9 +154,9 @@ public class LabelMultipleOptionAppService : Volo.Abp.Application.Services.Appli
             throw new Volo.Abp.UserFriendlyException("多选项编码和名称不能为空");
         }
 
-        var mutation = await _dbContext.SqlSugarClient.Queryable<FlLabelMultipleOptionDbEntity>()
+        var exists = await _dbContext.SqlSugarClient.Queryable<FlLabelMultipleOptionDbEntity>()
             .AnyAsync(x => !x.IsDeleted && x.Id != id && (x.OptionCode == code || x.OptionName == name));
-        if (mutation)
+        if (exists)
         {
             throw new Volo.Abp.UserFriendlyException("多选项编码或名称已存在");
         }

@@ -260,9 +260,9 @@ public partial class LabelTemplateAppService : ApplicationService, ILabelTemplat
         }
 
         // Refuses to delete while a non-deleted label still points at this template.
-        var boundLabels = await _dbContext.SqlSugarClient.Queryable<FlLabelDbEntity>()
+        var hasBoundLabels = await _dbContext.SqlSugarClient.Queryable<FlLabelDbEntity>()
             .AnyAsync(x => !x.IsDeleted && x.TemplateId == template.Id);
-        if (boundLabels)
+        if (hasBoundLabels)
         {
             throw new UserFriendlyException("该模板已被标签引用，无法删除");
         }
@@ -344,19 +344,17 @@ public partial class LabelTemplateAppService : ApplicationService, ILabelTemplat
         // the rest trimmed and deduplicated, so [" A", "A", ""] gives one row "A".
         if (string.Equals(appliedLocationType, "SPECIFIED", StringComparison.OrdinalIgnoreCase))
         {
-            var locationRows = (appliedLocationIds ?? [])
+            var locationIds = (appliedLocationIds ?? [])
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .Select(x => x.Trim())
                 .Distinct()
                 .ToList();
-            // Never true after ToList; a no-op kept only as a guard.
-            locationRows ??= [];
-            if (locationRows.Count == 0)
+            if (locationIds.Count == 0)
             {
                 throw new UserFriendlyException("指定门店模板必须至少选择一个门店");
             }
 
-            var rows = locationRows.Select(locId => new FlLabelTemplateLocationDbEntity
+            var rows = locationIds.Select(locId => new FlLabelTemplateLocationDbEntity
             {
                 Id = _guidGenerator.Create().ToString(),
                 TemplateId = templateDbId,

@@ -183,9 +183,9 @@ namespace FoodLabeling.Application.Services
 
             // A type still used by any live label cannot be removed, which keeps every live label
             // pointing at a live type.
-            var refCount = await _dbContext.SqlSugarClient.Queryable<FlLabelDbEntity>()
+            var hasLabels = await _dbContext.SqlSugarClient.Queryable<FlLabelDbEntity>()
                 .AnyAsync(x => !x.IsDeleted && x.LabelTypeId == id);
-            if (refCount)
+            if (hasLabels)
             {
                 throw new UserFriendlyException("该标签类型已被标签引用，无法删除", logLevel: LogLevel.Warning);
             }
