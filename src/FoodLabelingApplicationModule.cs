@@ -18,6 +18,6 @@ public class FoodLabelingApplicationModule : AbpModule
     {
         // Binds the "FoodLabeling:BatchImport" section, so FoodLabelingBatchImportOptions keeps
         // its defaults for any key that section lacks.
-        Configure<FoodLabelingBatchImportOptions>(context.Services.GetConfiguration().GetSection("FoodLabeling:BatchImport"));
+        Configure<FoodLabelingBatchImportOptions>(context.Services.GetConfiguration().GetSection(FoodLabelingBatchImportOptions.SectionName));
     }
 }

@@ -140,13 +140,13 @@ public static class ProductBatchExcelHelper
         var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var cell in headerRow.CellsUsed())
         {
-            var raw = NormalizeHeaderKey(cell.GetString());
-            if (string.IsNullOrEmpty(raw))
+            var normalized = NormalizeHeaderKey(cell.GetString());
+            if (string.IsNullOrEmpty(normalized))
             {
                 continue;
             }
 
-            var field = MapHeaderToField(raw);
+            var field = MapHeaderToField(normalized);
             if (field == null)
             {
                 continue;

@@ -176,21 +176,21 @@ public partial class LocationAppService : ApplicationService, ILocationAppServic
     /// </summary>
     public Task<IActionResult> DownloadLocationImportTemplateAsync()
     {
-        var o = _batchImportOptions.Value;
-        var dir = o.TemplateDirectory?.Trim();
+        var opt = _batchImportOptions.Value;
+        var dir = opt.TemplateDirectory?.Trim();
         if (string.IsNullOrWhiteSpace(dir))
         {
             throw new UserFriendlyException("未配置批量导入模板目录 FoodLabeling:BatchImport:TemplateDirectory");
         }
 
-        var fileName = o.LocationTemplateFileName?.Trim();
+        var fileName = opt.LocationTemplateFileName?.Trim();
         if (string.IsNullOrWhiteSpace(fileName))
         {
             throw new UserFriendlyException("未配置模板文件名 FoodLabeling:BatchImport:LocationTemplateFileName");
         }
 
         var fullPath = Path.Combine(dir, fileName);
-        if (!System.IO.File.Exists(fullPath))
+        if (!File.Exists(fullPath))
         {
             throw new UserFriendlyException($"模板文件不存在：{fullPath}");
         }
@@ -253,10 +253,10 @@ public partial class LocationAppService : ApplicationService, ILocationAppServic
             throw new UserFriendlyException("请上传 Excel 文件（form 字段名：file）");
         }
 
-        var o = _batchImportOptions.Value;
-        if (input.File.Length > o.MaxUploadBytes)
+        var opt = _batchImportOptions.Value;
+        if (input.File.Length > opt.MaxUploadBytes)
         {
-            throw new UserFriendlyException($"文件过大，最大允许 {o.MaxUploadBytes / 1024 / 1024} MB");
+            throw new UserFriendlyException($"文件过大，最大允许 {opt.MaxUploadBytes / 1024 / 1024} MB");
         }
 
         var ext = Path.GetExtension(input.File.FileName)?.ToLowerInvariant();
@@ -266,12 +266,10 @@ public partial class LocationAppService : ApplicationService, ILocationAppServic
         }
 
         await using var uploadStream = input.File.OpenReadStream();
-        var parseErrors = new List<LocationBatchImportErrorDto>();
         var parsed = LocationBatchExcelHelper.ParseImportWorkbook(
             uploadStream,
-            o.MaxImportRows <= 0 ? 5000 : o.MaxImportRows,
-            out var map);
-        parseErrors.AddRange(map);
+            opt.MaxImportRows <= 0 ? 5000 : opt.MaxImportRows,
+            out var parseErrors);
 
         var result = new LocationBatchImportResultDto();
         if (parsed.Count == 0 && parseErrors.Count > 0)
@@ -316,8 +314,8 @@ public partial class LocationAppService : ApplicationService, ILocationAppServic
             throw new UserFriendlyException("请至少提交一条编辑数据（items 不能为空）");
         }
 
-        var o = _batchImportOptions.Value;
-        var maxItems = o.MaxBulkUpdateItems <= 0 ? 500 : o.MaxBulkUpdateItems;
+        var opt = _batchImportOptions.Value;
+        var maxItems = opt.MaxBulkUpdateItems <= 0 ? 500 : opt.MaxBulkUpdateItems;
         if (input.Items.Count > maxItems)
         {
             throw new UserFriendlyException($"单次批量编辑最多允许 {maxItems} 条，请分批提交");

@@ -460,12 +460,10 @@ public class ProductAppService : ApplicationService, IProductAppService
         }
 
         await using var uploadStream = input.File.OpenReadStream();
-        var parseErrors = new List<ProductBatchImportErrorDto>();
         var rows = ProductBatchExcelHelper.ParseImportWorkbook(
             uploadStream,
             opt.MaxImportRows <= 0 ? 5000 : opt.MaxImportRows,
-            out var p);
-        parseErrors.AddRange(p);
+            out var parseErrors);
 
         var result = new ProductBatchImportResultDto();
         // The early return happens only when parsing produced nothing usable. Otherwise parse

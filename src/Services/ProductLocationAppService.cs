@@ -385,7 +385,7 @@ public class ProductLocationAppService : ApplicationService, IProductLocationApp
         // maxResultCount of 0 or less means the page size is taken from the number of items
         // returned.
         var pageSize = maxResultCount > 0 ? maxResultCount : items.Count;
-        var pageIndex = pageSize <= 0 ? 1 : Helpers.PagedQueryConvention.PageIndexFromSkipCount(skipCount);
+        var pageIndex = pageSize <= 0 ? 1 : PagedQueryConvention.PageIndexFromSkipCount(skipCount);
         // For example, total 25 with pageSize 10 gives 3 pages. With no size and no items,
         // pageIndex is 1 and totalPages is 0.
         var totalPages = pageSize <= 0 ? 0 : (int)Math.Ceiling(total / (double)pageSize);
