@@ -23,7 +23,7 @@ public static class TeamMemberBatchExcelHelper
         out List<TeamMemberBatchImportErrorDto> parseErrors)
     {
         parseErrors = new List<TeamMemberBatchImportErrorDto>();
-        var ok = new List<(int, TeamMemberCreateInputVo)>();
+        var list = new List<(int, TeamMemberCreateInputVo)>();
 
         // Rows with an empty Password cell fall back to this value, so the import stops before the
         // workbook is opened when it is blank.
@@ -34,7 +34,7 @@ public static class TeamMemberBatchExcelHelper
                 RowNumber = 0,
                 Message = "未配置默认导入密码 FoodLabeling:BatchImport:TeamMemberImportDefaultPassword"
             });
-            return ok;
+            return list;
         }
 
         using var workbook = new XLWorkbook(stream);
@@ -42,14 +42,14 @@ public static class TeamMemberBatchExcelHelper
         if (ws == null)
         {
             parseErrors.Add(new TeamMemberBatchImportErrorDto { RowNumber = 0, Message = "Excel 中无工作表" });
-            return ok;
+            return list;
         }
 
         var headerRow = ws.Row(1);
         if (!headerRow.CellsUsed().Any())
         {
             parseErrors.Add(new TeamMemberBatchImportErrorDto { RowNumber = 1, Message = "表头为空" });
-            return ok;
+            return list;
         }
 
         var colMap = BuildHeaderColumnMap(headerRow);
@@ -60,7 +60,7 @@ public static class TeamMemberBatchExcelHelper
                 RowNumber = 1,
                 Message = "未找到「Name」与「Email」列（或同义表头），请使用官方模板"
             });
-            return ok;
+            return list;
         }
 
         // An empty sheet yields 1, so the loop body never runs.
@@ -112,7 +112,7 @@ public static class TeamMemberBatchExcelHelper
                     continue;
                 }
 
-                ok.Add((r, vo));
+                list.Add((r, vo));
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ public static class TeamMemberBatchExcelHelper
             }
         }
 
-        return ok;
+        return list;
     }
 
     /// <summary>
@@ -297,7 +297,7 @@ public static class TeamMemberBatchExcelHelper
             // All non-digit characters are removed before parsing, so "+1 (555) 010-2000" becomes
             // 15550102000. Text with no digits, or more digits than a long can hold, fails the
             // parse and is reported as a format error.
-            if (!long.TryParse(RegexDigitsOnly(phoneText), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p))
+            if (!long.TryParse(DigitsOnly(phoneText), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p))
             {
                 errors.Add("Phone 格式不正确（需为数字）");
             }
@@ -379,7 +379,7 @@ public static class TeamMemberBatchExcelHelper
             .ToList();
     }
 
-    private static string RegexDigitsOnly(string s)
+    private static string DigitsOnly(string s)
     {
         return new string(s.Where(char.IsDigit).ToArray());
     }

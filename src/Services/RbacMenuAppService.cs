@@ -24,11 +24,11 @@ public class RbacMenuAppService : ApplicationService, IRbacMenuAppService
     /// <returns></returns>
     public async Task<List<RbacMenuGetListOutputDto>> GetListAsync([FromQuery] RbacMenuGetListInputVo input)
     {
-        var listAsync = await _dbContext.SqlSugarClient.Queryable<MenuDbEntity>()
+        var menus = await _dbContext.SqlSugarClient.Queryable<MenuDbEntity>()
             .Where(x => x.IsDeleted == false)
             .OrderBy(x => x.OrderNum)
             .ToListAsync();
-        return listAsync
+        return menus
             .Select(x => new RbacMenuGetListOutputDto
             {
                 Id = x.Id,
@@ -245,8 +245,7 @@ public class RbacMenuAppService : ApplicationService, IRbacMenuAppService
         nodes.Sort((a, b) => b.OrderNum.CompareTo(a.OrderNum));
         foreach (var node in nodes)
         {
-            var children = node.Children;
-            if (children is { Count: > 0 })
+            if (node.Children is { Count: > 0 })
             {
                 SortTree(node.Children);
             }

@@ -328,27 +328,24 @@ namespace FoodLabeling.Application.Services
 
             var roleNameMap = await BuildRoleNameToIdMapAsync();
 
-            Stream uploadStream = input.File.OpenReadStream();
-            await using (uploadStream)
+            await using (var uploadStream = input.File.OpenReadStream())
             {
-                var parseErrors = new List<TeamMemberBatchImportErrorDto>();
-                var triples = TeamMemberBatchExcelHelper.ParseImportWorkbook(
+                var rows = TeamMemberBatchExcelHelper.ParseImportWorkbook(
                     uploadStream,
                     opt.MaxImportRows <= 0 ? 5000 : opt.MaxImportRows,
                     roleNameMap,
                     opt.TeamMemberImportDefaultPassword?.Trim() ?? string.Empty,
-                    out var pe);
-                parseErrors.AddRange(pe);
+                    out var parseErrors);
 
                 var result = new TeamMemberBatchImportResultDto();
-                if (triples.Count == 0 && parseErrors.Count > 0)
+                if (rows.Count == 0 && parseErrors.Count > 0)
                 {
                     result.Errors = parseErrors;
                     result.FailCount = parseErrors.Count;
                     return result;
                 }
 
-                foreach (var (rowNum, vo) in triples)
+                foreach (var (rowNum, vo) in rows)
                 {
                     try
                     {
@@ -545,7 +542,7 @@ namespace FoodLabeling.Application.Services
                     x.LocationId == locationFilter!.Trim())
                 .ToListAsync();
             var locationIds = allAssignedRows.Select(x => x.LocationId).Distinct().ToList();
-            var locationMap = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
+            var locations = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
                 .Where(x => !x.IsDeleted)
                 .WhereIF(locationIds.Count > 0, x => locationIds.Contains(x.Id.ToString()))
                 .Select(x => new
@@ -555,7 +552,7 @@ namespace FoodLabeling.Application.Services
                     x.LocationName
                 })
                 .ToListAsync();
-            var locationMapById = locationMap.ToDictionary(
+            var locationMapById = locations.ToDictionary(
                 x => x.Id.ToString(),
                 x => x);
             var assignedMap = allAssignedRows
@@ -608,11 +605,11 @@ namespace FoodLabeling.Application.Services
                 .ToListAsync();
             existingList = existingList.Where(x => !x.IsDeleted).ToList();
 
-            var wrongAccountIds = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
+            var validLocationCount = await _dbContext.SqlSugarClient.Queryable<LocationAggregateRoot>()
                 .Where(x => !x.IsDeleted)
                 .Where(x => wanted.Contains(x.Id.ToString()))
                 .CountAsync();
-            if (wrongAccountIds != wanted.Count)
+            if (validLocationCount != wanted.Count)
             {
                 throw new UserFriendlyException("存在无效门店，请刷新后重试");
             }
