@@ -52,12 +52,12 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
 
         // Print times are grouped by date in memory. Days with no prints are filled with zero
         // below, so the trend always has exactly seven points.
-        var weeklyGrouped = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
+        var weeklyPrintedAt = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
             .Where(x => x.PrintedAt.HasValue && x.PrintedAt >= weekStart && x.PrintedAt < tomorrowStart)
             .Select(x => x.PrintedAt!.Value)
             .ToListAsync();
 
-        var weeklyDict = weeklyGrouped
+        var weeklyDict = weeklyPrintedAt
             .GroupBy(x => x.Date)
             .ToDictionary(g => g.Key, g => g.Count());
 
@@ -81,13 +81,13 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
 
         // Tasks whose category is deleted or absent are excluded here. The distribution total
         // therefore covers only active categories.
-        var labelCountByCategory = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
+        var printedCategoryIds = await _dbContext.SqlSugarClient.Queryable<FlLabelPrintTaskDbEntity>()
             .LeftJoin<FlLabelDbEntity>((x, l) => x.LabelId == l.Id)
             .Where((x, l) => l.LabelCategoryId != null && categoryIds.Contains(l.LabelCategoryId!))
             .Select((x, l) => l.LabelCategoryId!)
             .ToListAsync();
 
-        var countDict = labelCountByCategory
+        var countDict = printedCategoryIds
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .GroupBy(x => x)
             .ToDictionary(g => g.Key, g => g.Count());
@@ -228,8 +228,8 @@ public class DashboardAppService : ApplicationService, IDashboardAppService
             return "active";
         }
 
-        var now = DateTime.Now.Date;
-        return expiryDate.Date < now ? "expired" : "active";
+        var today = DateTime.Now.Date;
+        return expiryDate.Date < today ? "expired" : "active";
     }
 
     /// <summary>

@@ -139,9 +139,9 @@ public class ReportsAppService : ApplicationService, IReportsAppService
         DateTime? startDate,
         DateTime? endDate)
     {
-        var end = (endDate?.Date ?? DateTime.Today.Date).Date;
+        var end = endDate?.Date ?? DateTime.Today;
         var endExclusive = end.AddDays(1);
-        var start = (startDate?.Date ?? end.AddDays(-29)).Date;
+        var start = startDate?.Date ?? end.AddDays(-29);
 
         if (start >= endExclusive)
         {
@@ -352,7 +352,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
         PrintLogExportRow x,
         Dictionary<string, string> userMap)
     {
-        var labelCat = !string.IsNullOrWhiteSpace(x.ProductCategoryName)
+        var categoryName = !string.IsNullOrWhiteSpace(x.ProductCategoryName)
             ? x.ProductCategoryName!.Trim()
             : string.IsNullOrWhiteSpace(x.LabelCategoryName) ? "无" : x.LabelCategoryName!.Trim();
         var templateText = FormatTemplateDisplay(x.Width, x.Height, x.Unit, x.TemplateName);
@@ -362,7 +362,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             TaskId = x.Id,
             LabelCode = string.IsNullOrWhiteSpace(x.LabelCode) ? "无" : x.LabelCode.Trim(),
             ProductName = string.IsNullOrWhiteSpace(x.ProductName) ? "无" : x.ProductName.Trim(),
-            CategoryName = string.IsNullOrWhiteSpace(labelCat) ? "无" : labelCat,
+            CategoryName = string.IsNullOrWhiteSpace(categoryName) ? "无" : categoryName,
             TemplateText = string.IsNullOrWhiteSpace(templateText) ? "无" : templateText,
             PrintedAt = x.PrintedAt ?? DateTime.MinValue,
             PrintedByName = ResolveUserName(userMap, x.CreatedBy),
@@ -446,7 +446,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
 
         var itemsDto = rows.Select(x =>
         {
-            var labelCat = !string.IsNullOrWhiteSpace(x.ProductCategoryName)
+            var categoryName = !string.IsNullOrWhiteSpace(x.ProductCategoryName)
                 ? x.ProductCategoryName!.Trim()
                 : string.IsNullOrWhiteSpace(x.LabelCategoryName) ? "无" : x.LabelCategoryName!.Trim();
             var templateText = FormatTemplateDisplay(x.Width, x.Height, x.Unit, x.TemplateName);
@@ -456,7 +456,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
                 TaskId = x.Id,
                 LabelCode = string.IsNullOrWhiteSpace(x.LabelCode) ? "无" : x.LabelCode.Trim(),
                 ProductName = string.IsNullOrWhiteSpace(x.ProductName) ? "无" : x.ProductName.Trim(),
-                CategoryName = string.IsNullOrWhiteSpace(labelCat) ? "无" : labelCat,
+                CategoryName = string.IsNullOrWhiteSpace(categoryName) ? "无" : categoryName,
                 TemplateText = string.IsNullOrWhiteSpace(templateText) ? "无" : templateText,
                 PrintedAt = x.PrintedAt ?? DateTime.MinValue,
                 PrintedByName = ResolveUserName(userMap, x.CreatedBy),
@@ -587,14 +587,14 @@ public class ReportsAppService : ApplicationService, IReportsAppService
 
                         foreach (var r in rows)
                         {
-                            var labelCat = !string.IsNullOrWhiteSpace(r.ProductCategoryName)
+                            var categoryName = !string.IsNullOrWhiteSpace(r.ProductCategoryName)
                                 ? r.ProductCategoryName!.Trim()
                                 : string.IsNullOrWhiteSpace(r.LabelCategoryName) ? "无" : r.LabelCategoryName!.Trim();
                             table.Cell().BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(3)
                                 .Text(string.IsNullOrWhiteSpace(r.LabelCode) ? "无" : r.LabelCode!.Trim());
                             table.Cell().BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(3)
                                 .Text(string.IsNullOrWhiteSpace(r.ProductName) ? "无" : r.ProductName!.Trim());
-                            table.Cell().BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(3).Text(labelCat);
+                            table.Cell().BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(3).Text(categoryName);
                             table.Cell().BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(3)
                                 .Text(FormatTemplateDisplay(r.Width, r.Height, r.Unit, r.TemplateName));
                             var printedAt = r.PrintedAt ?? DateTime.MinValue;
@@ -813,8 +813,6 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             .Distinct()
             .CountAsync();
 
-        var residentTimesUsedOnce = 0;
-
         var topRaw = productRows
             .OrderByDescending(x => x.Cnt)
             .Take(topProductsN)
@@ -874,7 +872,7 @@ public class ReportsAppService : ApplicationService, IReportsAppService
             TopProductId = topProductId,
             TopProductName = topCountRow?.ProductName,
             TopProductCount = topCountRow?.Cnt ?? 0,
-            ResidentDesignsCount = residentTimesUsedOnce,
+            ResidentDesignsCount = 0,
             AvgDailyPrints = curAvgDaily,
             AvgDailyPrintsPrevPeriod = prevAvgDaily
         };
