@@ -145,12 +145,12 @@ public class UsAppAuthAppService : ApplicationService, IUsAppAuthAppService
         // login succeeds without publishing it.
         if (_httpContextAccessor.HttpContext != null)
         {
-            var loginEta = new LoginLogAggregateRoot().GetInfoByHttpContext(_httpContextAccessor.HttpContext).Adapt<LoginEventArgs>();
-            loginEta.UserName = user.UserName;
-            loginEta.UserId = user.Id;
+            var loginEto = new LoginLogAggregateRoot().GetInfoByHttpContext(_httpContextAccessor.HttpContext).Adapt<LoginEventArgs>();
+            loginEto.UserName = user.UserName;
+            loginEto.UserId = user.Id;
             // Passing true as the second argument marks the event to be published when the current
             // unit of work completes.
-            await LocalEventBus.PublishAsync(loginEta, true);
+            await LocalEventBus.PublishAsync(loginEto, true);
         }
 
         var locations = await LoadBoundLocationsAsync(user.Id);
@@ -480,21 +480,21 @@ public class UsAppAuthAppService : ApplicationService, IUsAppAuthAppService
         var state = loc.StateCode?.Trim();
         var zip = loc.ZipCode?.Trim();
 
-        var stateZip = new List<string>();
+        var cityState = new List<string>();
         if (!string.IsNullOrEmpty(city))
         {
-            stateZip.Add(city);
+            cityState.Add(city);
         }
 
         if (!string.IsNullOrEmpty(state))
         {
-            stateZip.Add(state);
+            cityState.Add(state);
         }
 
         // City and state are joined with ", " and the zip is appended after a space. For example,
         // "Austin", "TX", "78701" gives "Austin, TX 78701". The street is placed before this with
         // ", ". If every part is blank, the result is 「无」.
-        var regionLine = stateZip.Count > 0 ? string.Join(", ", stateZip) : string.Empty;
+        var regionLine = cityState.Count > 0 ? string.Join(", ", cityState) : string.Empty;
         if (!string.IsNullOrEmpty(zip))
         {
             regionLine = string.IsNullOrEmpty(regionLine) ? zip : $"{regionLine} {zip}";

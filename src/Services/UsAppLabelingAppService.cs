@@ -27,13 +27,13 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
 {
     private readonly ISqlSugarDbContext _dbContext;
     private readonly ILabelAppService _labelAppService;
-    private readonly Volo.Abp.Guids.IGuidGenerator _guidGenerator;
+    private readonly IGuidGenerator _guidGenerator;
     private readonly ISqlSugarRepository<UserAggregateRoot, Guid> _userRepository;
 
     public UsAppLabelingAppService(
         ISqlSugarDbContext dbContext,
         ILabelAppService labelAppService,
-        Volo.Abp.Guids.IGuidGenerator guidGenerator,
+        IGuidGenerator guidGenerator,
         ISqlSugarRepository<UserAggregateRoot, Guid> userRepository)
     {
         _dbContext = dbContext;
@@ -149,7 +149,7 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                     ? "ALL"
                     : prodCatGroup.Key.AvailabilityType.Trim().ToUpperInvariant();
 
-                var catGrouping = new UsAppProductCategoryNodeDto
+                var productCatNode = new UsAppProductCategoryNodeDto
                 {
                     CategoryId = prodCatGroup.Key.CategoryId,
                     CategoryPhotoUrl = prodCatGroup.Key.CategoryPhotoUrl,
@@ -187,7 +187,7 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
 
                     var templateLabelSizeText = FormatLabelSize(first.TemplateWidth, first.TemplateHeight, first.TemplateUnit);
 
-                    catGrouping.Products.Add(new UsAppLabelingProductNodeDto
+                    productCatNode.Products.Add(new UsAppLabelingProductNodeDto
                     {
                         ProductId = first.ProductId,
                         TemplateId = first.TemplateId,
@@ -202,7 +202,7 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                     });
                 }
 
-                catNode.ProductCategories.Add(catGrouping);
+                catNode.ProductCategories.Add(productCatNode);
             }
 
             result.Add(catNode);
@@ -300,8 +300,8 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
             }
         }
 
-        var productNameInline = string.Empty;
-        string prodCategoryNameInline = "无";
+        var productName = string.Empty;
+        string productCategoryName = "无";
 
         if (!string.IsNullOrWhiteSpace(previewProductId))
         {
@@ -309,12 +309,12 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
                 .FirstAsync(x => !x.IsDeleted && x.State && x.Id == previewProductId);
             if (p != null)
             {
-                productNameInline = p.ProductName ?? string.Empty;
+                productName = p.ProductName ?? string.Empty;
                 if (!string.IsNullOrWhiteSpace(p.CategoryId))
                 {
                     var cat = await _dbContext.SqlSugarClient.Queryable<FlProductCategoryDbEntity>()
                         .FirstAsync(x => !x.IsDeleted && x.State && x.Id == p.CategoryId);
-                    prodCategoryNameInline = NormalizeCategoryName(cat?.CategoryName);
+                    productCategoryName = NormalizeCategoryName(cat?.CategoryName);
                 }
             }
         }
@@ -327,8 +327,8 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
             TemplateCode = labelRow.TemplateCode,
             LabelSizeText = FormatLabelSize(labelRow.TemplateWidth, labelRow.TemplateHeight, labelRow.TemplateUnit),
             TypeName = labelRow.TypeName,
-            ProductName = string.IsNullOrWhiteSpace(productNameInline) ? null : productNameInline,
-            ProductCategoryName = prodCategoryNameInline,
+            ProductName = string.IsNullOrWhiteSpace(productName) ? null : productName,
+            ProductCategoryName = productCategoryName,
             LabelCategoryName = labelRow.LabelCategoryName,
             LabelLastEdited = labelRow.LastModificationTime ?? labelRow.CreationTime,
             PreviewImageBase64Png = null,
@@ -793,9 +793,9 @@ public partial class UsAppLabelingAppService : Volo.Abp.Application.Services.App
             return null;
         }
 
-        if (configObj is Dictionary<string, object?> d1 && d1.TryGetValue("text", out var v1))
+        if (configObj is Dictionary<string, object?> dict && dict.TryGetValue("text", out var textValue))
         {
-            return v1?.ToString();
+            return textValue?.ToString();
         }
 
         return null;

@@ -136,10 +136,10 @@ namespace QuestPDF.Fluent
 
     public static class ContainerExtensions
     {
-        private static Slot S(IContainer c) => (Slot)c;
-        private static IContainer Wrap(IContainer c, Wrapper node) => S(c).Set(node).Inner;
+        private static Slot AsSlot(IContainer c) => (Slot)c;
+        private static IContainer Wrap(IContainer c, Wrapper node) => AsSlot(c).Set(node).Inner;
 
-        public static TextDescriptor Text(this IContainer c, string? text) => new(S(c).Set(new TextNode(text ?? "")));
+        public static TextDescriptor Text(this IContainer c, string? text) => new(AsSlot(c).Set(new TextNode(text ?? "")));
         public static IContainer Element(this IContainer c, Func<IContainer, IContainer> handler) => handler(c);
         public static IContainer Padding(this IContainer c, float v) => Wrap(c, new PaddingNode(v, v, v, v));
         public static IContainer PaddingTop(this IContainer c, float v) => Wrap(c, new PaddingNode(0, v, 0, 0));
@@ -149,7 +149,7 @@ namespace QuestPDF.Fluent
 
         public static IContainer BorderColor(this IContainer c, string color)
         {
-            if (S(c).Owner is BorderNode border)
+            if (AsSlot(c).Owner is BorderNode border)
             {
                 border.Color = color;
             }
@@ -160,14 +160,14 @@ namespace QuestPDF.Fluent
         {
             var table = new TableDescriptor();
             handler(table);
-            S(c).Set(table.Node);
+            AsSlot(c).Set(table.Node);
         }
 
         public static void Column(this IContainer c, Action<ColumnDescriptor> handler)
         {
             var column = new ColumnDescriptor();
             handler(column);
-            S(c).Set(column.Node);
+            AsSlot(c).Set(column.Node);
         }
     }
 }
